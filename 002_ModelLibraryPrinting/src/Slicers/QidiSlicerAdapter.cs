@@ -1,0 +1,55 @@
+namespace ModelLibrary.Printing.Slicers;
+
+/// <summary>
+/// Adapter for QIDI Slicer, using the same --load-settings argument set as the Orca-style adapters.
+/// </summary>
+public sealed class QidiSlicerAdapter : ISlicerAdapter
+{
+    public string Name => "QIDI Slicer";
+
+    public async Task<string> SliceAsync(
+        Profiles.PrinterProfile profile,
+        string modelPath,
+        string outputPath,
+        CancellationToken cancellationToken = default)
+    {
+        SlicerProfileResolver.Validate(profile, modelPath);
+        var configs = SlicerProfileResolver.MachineAndProcessProfiles(profile);
+        // An STL without machine and process profiles would slice with unknown settings, so it is
+        // refused.
+        if (configs.Count == 0 && Path.GetExtension(modelPath).Equals(".stl", StringComparison.OrdinalIgnoreCase))
+        {
+            throw new InvalidOperationException(
+                $"{Name} needs machine and process profiles to slice an STL safely.");
+        }
+
+        var filaments = SlicerProfileResolver.FilamentProfiles(profile);
+        var outputDirectory = Path.GetDirectoryName(outputPath)!;
+        Directory.CreateDirectory(outputDirectory);
+        // Recorded before launch so only G-code written during this run is picked up.
+        var startedUtc = DateTime.UtcNow;
+
+        var arguments = new List<string>
+        {
+            "--debug", "2",
+            "--orient", "1",
+            "--arrange", "1",
+            "--ensure-on-bed",
+            "--slice", "0",
+            "--outputdir", outputDirectory
+        };
+        if (configs.Count > 0)
+        {
+            arguments.AddRange(["--load-settings", string.Join(';', configs)]);
+        }
+
+        if (filaments.Count > 0)
+        {
+            arguments.AddRange(["--load-filaments", string.Join(';', filaments)]);
+        }
+
+        arguments.Add(modelPath);
+        await SlicerProcessRunner.RunAsync(profile.SlicerExecutablePath, arguments, cancellationToken);
+        return SlicerProcessRunner.FindGeneratedGCode(outputDirectory, startedUtc, outputPath);
+    }
+}
