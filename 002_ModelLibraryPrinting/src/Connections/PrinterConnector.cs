@@ -126,7 +126,7 @@ public abstract class PrinterConnectorBase : IPrinterConnector
 public static class PrinterConnectorFactory
 {
     /// <summary>
-    /// Any connection type not listed, including slicer-only profiles, throws.
+    /// Any connection type not listed, including None (slicer-only profiles), throws.
     /// </summary>
     public static IPrinterConnector Create(PrinterConnectionType connectionType)=>connectionType switch
     {
@@ -135,7 +135,7 @@ public static class PrinterConnectorFactory
         PrinterConnectionType.PrusaLink=>new PrusaLinkConnector(),
         PrinterConnectionType.PrusaConnect=>new PrusaConnectConnector(),
         PrinterConnectionType.BambuLan=>new BambuLanConnector(),
-        PrinterConnectionType.NetworkFolderOrUsb=>new FolderExportConnector(),
+        PrinterConnectionType.FileTransfer=>new FolderExportConnector(),
         PrinterConnectionType.SnapmakerLuban=>new SnapmakerLubanConnector(),
         _=>throw new InvalidOperationException("This profile is configured for slicer-only printing.")
     };

@@ -19,3 +19,13 @@ public enum PrintQueueState
     Failed,
     Canceled
 }
+
+/// <summary>
+/// One model waiting in the print queue for the printer profile it was added with.
+/// </summary>
+public sealed class PrintQueueJob
+{
+    public Guid PrinterProfileId { get; set; }
+    public string ModelPath { get; set; } = string.Empty;
+    public PrintQueueState State { get; set; } = PrintQueueState.Pending;
+}

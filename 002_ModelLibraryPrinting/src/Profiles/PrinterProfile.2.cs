@@ -1,22 +1,23 @@
 namespace ModelLibrary.Printing.Profiles;
 
 /// <summary>
-/// How a profile reaches its printer. SlicerOnly hands the model to a slicer instead of a device.
+/// How a profile reaches its printer. None hands the model to a slicer instead of a device.
 /// </summary>
 public enum PrinterConnectionType
 {
-    SlicerOnly,
+    None,
     OctoPrint,
     Moonraker,
     PrusaLink,
     PrusaConnect,
     BambuLan,
-    NetworkFolderOrUsb,
+    FileTransfer,
     SnapmakerLuban
 }
 
 public enum SlicerHandoffMode
 {
-    ImportModels,
-    OpenProject
+    SeparateModelsOnPlate,
+    OpenProject,
+    Automatic
 }

@@ -26,11 +26,16 @@ public sealed class CommandLineSlicer
 
 /// <summary>
 /// Creality Print adapter; unlike the others it tries to recover usable output and writes a
-/// diagnostic report when the slicer fails.
+/// diagnostic report when the slicer fails. Snapmaker Orca runs the same way.
 /// </summary>
-public sealed class CrealityPrintAdapter : ISlicerAdapter
+public class CrealityPrintAdapter : ISlicerAdapter
 {
-    public string Name => "Creality Print";
+    public virtual string Name => "Creality Print";
+
+    /// <summary>
+    /// Only Creality Print is given --allow-newer-file.
+    /// </summary>
+    protected virtual bool AllowNewerFile => true;
 
     public async Task<string> SliceAsync(
         PrinterProfile profile,
@@ -62,7 +67,7 @@ public sealed class CrealityPrintAdapter : ISlicerAdapter
         };
         // Passed only for 3MF projects, so project files saved by a later slicer release can still
         // be opened.
-        if (Path.GetExtension(modelPath).Equals(".3mf", StringComparison.OrdinalIgnoreCase))
+        if (AllowNewerFile && Path.GetExtension(modelPath).Equals(".3mf", StringComparison.OrdinalIgnoreCase))
         {
             arguments.Add("--allow-newer-file");
         }
@@ -116,12 +121,25 @@ public sealed class CrealityPrintAdapter : ISlicerAdapter
 }
 
 /// <summary>
+/// Snapmaker Orca in a separate headless process, with the Creality Print adapter's recovery and
+/// diagnostic report.
+/// </summary>
+public sealed class SnapmakerOrcaAdapter : CrealityPrintAdapter
+{
+    public override string Name => "Snapmaker Orca";
+
+    protected override bool AllowNewerFile => false;
+}
+
+/// <summary>
 /// CuraEngine needs at least one machine-definition JSON and writes straight to the requested
 /// output path.
 /// </summary>
-public sealed class CuraEngineAdapter : ISlicerAdapter
+public class CuraEngineAdapter : ISlicerAdapter
 {
-    public string Name => "Ultimaker Cura";
+    public virtual string Name => "Ultimaker Cura";
+
+    protected virtual string Engine => "CuraEngine";
 
     public async Task<string> SliceAsync(
         PrinterProfile profile,
@@ -133,7 +151,7 @@ public sealed class CuraEngineAdapter : ISlicerAdapter
         var definitions = SlicerProfileResolver.MachineAndProcessProfiles(profile);
         if (definitions.Count == 0)
         {
-            throw new InvalidOperationException("CuraEngine requires a machine-definition JSON file.");
+            throw new InvalidOperationException($"{Engine} requires a machine-definition JSON file.");
         }
 
         Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
@@ -149,11 +167,21 @@ public sealed class CuraEngineAdapter : ISlicerAdapter
         // A zero exit code alone is not trusted; the output file must exist.
         if (!File.Exists(outputPath))
         {
-            throw new InvalidOperationException("CuraEngine did not create the expected G-code file.");
+            throw new InvalidOperationException($"{Engine} did not create the expected G-code file.");
         }
 
         return outputPath;
     }
+}
+
+/// <summary>
+/// The LunarSlicer engine bundled with Snapmaker Luban takes CuraEngine's arguments.
+/// </summary>
+public sealed class SnapmakerLubanAdapter : CuraEngineAdapter
+{
+    public override string Name => "Snapmaker Luban";
+
+    protected override string Engine => "LunarSlicer";
 }
 
 /// <summary>

@@ -18,7 +18,7 @@ namespace ModelLibrary.Printing.Slicers;
 /// The min corner of the shown bounds, or <c>null</c> when not set.
 /// </param>
 public sealed record SlicerModelPlacement(
-    double OffsetX, double OffsetY,
+    double OffsetX = 0, double OffsetY = 0,
     IReadOnlyList<SlicerPartPlacement>? Parts = null,
     double Scale = 1,
     Vector3? ShownMin = null);
