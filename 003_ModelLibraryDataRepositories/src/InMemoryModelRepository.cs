@@ -21,7 +21,9 @@ public sealed class InMemoryModelRepository : IModelRepository
         foreach (var item in items)
         {
             // Categories and slicer sends are keyed by file path, not Id, so they stay attached
-            // when a model is re-upserted under a new Id.
+            // when a model is re-upserted under a new Id. The stored item is mutated, so its
+            // categories are rebuilt from the links on every call rather than added again.
+            item.Categories.Clear();
             if (_modelCategories.TryGetValue(item.FilePath, out var ids))
             {
                 foreach (var id in ids)
@@ -30,9 +32,6 @@ public sealed class InMemoryModelRepository : IModelRepository
                     // from every model's set.
                     if (_categories.TryGetValue(id, out var category))
                     {
-                        // The stored ModelItem instances are mutated here, not copies. Each call
-                        // adds the categories again to whatever the item already holds, so
-                        // repeated calls can accumulate entries unless Categories de-duplicates.
                         item.Categories.Add(category);
                     }
                 }

@@ -13,6 +13,7 @@ public sealed class ThreeMfModelLoader : IModelLoader
         new(75, 157, 225, 255), new(236, 145, 72, 255), new(102, 190, 126, 255),
         new(183, 125, 218, 255), new(230, 196, 74, 255), new(82, 190, 190, 255)
     };
+    private const string CoreNamespace = "http://schemas.microsoft.com/3dmanufacturing/core/2015/02";
     private const string ProductionNamespace = "http://schemas.microsoft.com/3dmanufacturing/production/2015/06";
     private const string MaterialsNamespace = "http://schemas.microsoft.com/3dmanufacturing/material/2015/02";
     private const string SlicerNamespace = "http://schemas.slic3r.org/3mf/2017/06";
@@ -444,7 +445,9 @@ public sealed class ThreeMfModelLoader : IModelLoader
                     break;
                 case "basematerials":
                 case "colorgroup":
-                    if (reader.NamespaceURI != MaterialsNamespace)
+                    // Base materials are core-namespace elements; colour groups belong to the
+                    // materials extension.
+                    if (reader.NamespaceURI != MaterialsNamespace && !(reader.LocalName == "basematerials" && reader.NamespaceURI == CoreNamespace))
                         break;
                     var resourceId = ReadInt(reader, "id", -1);
                     // An empty colour element registers no resource, so objects that point at it
