@@ -17,6 +17,9 @@ public enum StitchType
 
 	/// <summary>A sequin stitch.</summary>
 	Sequin,
+
+	/// <summary>A thread cut before a move.</summary>
+	Trim,
 }
 
 /// <summary>

@@ -8,27 +8,13 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
 using ModelLibrary.App.Controls;
-using ModelLibrary.App.Localization;
 using ModelLibrary.App.Services;
 using ModelLibrary.App.ViewModels;
-using ModelLibrary.Audio;
 using ModelLibrary.Core.Models;
-using ModelLibrary.Data.Sqlite;
-using ModelLibrary.Embroidery.Design;
-using ModelLibrary.Embroidery.Formats;
-using ModelLibrary.Embroidery.Machines;
-using ModelLibrary.Embroidery.Preview;
-using ModelLibrary.Embroidery.Quilting;
-using ModelLibrary.Indexing.Hashing;
-using ModelLibrary.Printing.Models;
-using ModelLibrary.Printing.Preparation;
 using ModelLibrary.Printing.Profiles;
 using ModelLibrary.Rendering.Analysis;
-using ModelLibrary.Rendering.Rendering;
 using ModelLibrary.Rendering.Scene;
-using Translation = ModelLibrary.App.Localization.AppLocalization;
 using Microsoft.Win32;
-using ReferenceImageItem = ModelLibrary.Core.Models.ReferenceImage;
 
 namespace ModelLibrary.App;
 

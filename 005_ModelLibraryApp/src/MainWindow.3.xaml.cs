@@ -328,8 +328,8 @@ public partial class MainWindow : ILibraryManagerHost
                 profile,
                 launchedPaths,
                 timeout: TimeSpan.FromMinutes(5),
-                cancellation: stop.Token,
-                onProgress: question =>
+                cancellationToken: stop.Token,
+                slicerAsks: question =>
                 {
                     if (question is null)
                     {

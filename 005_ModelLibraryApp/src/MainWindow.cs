@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows;
@@ -17,7 +16,6 @@ using ModelLibrary.Core.Models;
 using ModelLibrary.Printing.Profiles;
 using ModelLibrary.Rendering.Loaders;
 using ModelLibrary.Rendering.Scene;
-using ModelLibrary.Rendering.Viewport;
 using Microsoft.Web.WebView2.Core;
 
 namespace ModelLibrary.App;
@@ -369,7 +367,7 @@ public partial class MainWindow : Window, ILibraryManagerHost
             return;
         }
 
-        var window = new LicenseWindow(_licenseManager, _trialManager, access.Message, trialExpired: true)
+        var window = new LicenseWindow(_licenseManager, _trialManager, access.Message, activationRequired: true)
         {
             Owner = this
         };
@@ -637,7 +635,7 @@ public partial class MainWindow : Window, ILibraryManagerHost
     }
 
     private async void PanelRescanAll_Click(object sender, RoutedEventArgs e) =>
-        await RunLibraryRescanAsync(force: false, userInitiated: true);
+        await RunLibraryRescanAsync(rebuild: false, userInitiated: true);
 
     private void PanelManageLibrary_Click(object sender, RoutedEventArgs e) => OpenLibraryManager();
 

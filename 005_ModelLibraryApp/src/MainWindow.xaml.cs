@@ -185,7 +185,7 @@ public partial class MainWindow : Window, ILibraryManagerHost
         var folders = paths.Where(Directory.Exists).ToList();
         var files = paths.Where(File.Exists).ToList();
         var supportedFiles = files
-            .Where(path => ModelFileScanner.IsSupportedFile(path, includeModelPreviews: true))
+            .Where(path => ModelFileScanner.IsSupportedFile(path, includeMedia: true))
             .ToList();
         // Files not supported at all are counted only to report them in the status text; folders
         // and missing paths are not counted.
@@ -383,9 +383,9 @@ public partial class MainWindow : Window, ILibraryManagerHost
         // it originally appeared.
         var cachedTrial = _paidLicenseActive ? null : _trialManager.CachedAccess();
         var loginWindow = new LoginWindow(store,
-            forceTrialLogin: false,
-            downloadKeyOnly: _paidLicenseActive,
-            trialExpiresAtUtc: cachedTrial?.IsAllowed == true ? cachedTrial.ExpiresAtUtc : null);
+            startsTrialOnLogin: false,
+            paidLicenseActive: _paidLicenseActive,
+            activeTrialExpiresAtUtc: cachedTrial?.IsAllowed == true ? cachedTrial.ExpiresAtUtc : null);
         if (loginWindow.ShowDialog() == true)
         {
             Show();

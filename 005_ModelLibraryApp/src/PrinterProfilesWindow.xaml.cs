@@ -1206,8 +1206,8 @@ public partial class PrinterProfilesWindow : Window
     private void AddSpool_Click(object sender, RoutedEventArgs e)
     {
         // Both commits apply any cell still being edited before the collection changes.
-        SpoolsGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Cell, exitEditing: true);
-        SpoolsGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Row, exitEditing: true);
+        SpoolsGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Cell, exitEditingMode: true);
+        SpoolsGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Row, exitEditingMode: true);
         var spool = new FilamentSpoolProfile { Name = $"Spool {_spools.Count + 1}", Material = "PLA", ColorHex = "#FFFFFF", RemainingGrams = 1000, IsActive = true };
         _spools.Add(spool);
         SpoolsGrid.SelectedItem = spool;
@@ -1245,8 +1245,8 @@ public partial class PrinterProfilesWindow : Window
         assignments = [];
         error = string.Empty;
         // Pending grid edits are committed first, so validation sees the values the user typed.
-        SpoolsGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Cell, exitEditing: true);
-        SpoolsGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Row, exitEditing: true);
+        SpoolsGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Cell, exitEditingMode: true);
+        SpoolsGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Row, exitEditingMode: true);
         if (!TryReadPositiveNumber(BedWidthBox.Text, out width) || !TryReadPositiveNumber(BedDepthBox.Text, out depth) || !TryReadPositiveNumber(BuildHeightBox.Text, out height)) { error = "Enter positive width, depth, and height values for the build volume."; return false; }
         if (!TryReadPositiveNumber(NozzleDiameterBox.Text, out nozzle)) { error = "Select or enter a valid nozzle diameter."; return false; }
         // The count must be within the 1–32 range the box offers.

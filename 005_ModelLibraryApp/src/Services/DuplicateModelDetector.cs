@@ -2,13 +2,6 @@ using ModelLibrary.Core.Models;
 
 namespace ModelLibrary.App.Services;
 
-internal enum DuplicateMatchKind
-{
-    ExactFile,
-    IdenticalGeometry,
-    SimilarGeometry
-}
-
 /// <summary>
 /// Confidence is formatted as a percentage in the title, so it is expected in the range 0 to 1.
 /// </summary>

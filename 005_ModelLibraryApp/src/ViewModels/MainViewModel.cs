@@ -11,7 +11,7 @@ using ModelLibrary.Core.Models;
 using ModelLibrary.Data.Repositories;
 using ModelLibrary.Indexing.FileWatcher;
 using LibraryFolderPaths = ModelLibrary.Indexing.Library.LibraryFolderPaths;
-using LibraryChangeText = ModelLibrary.Indexing.Library.LibraryChangeText;
+using LibraryChangeText = ModelLibrary.App.ViewModels.LibraryChangeText;
 using ModelLibrary.Indexing.Library;
 
 namespace ModelLibrary.App.ViewModels;
@@ -268,7 +268,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     // so the person hears about them even though the scan skipped them.
     public IReadOnlyList<FileTypeInfo> FindTurnedOffTypes(IEnumerable<string> paths)
         => paths
-            .Where(path => ModelFileScanner.IsSupportedFile(path, supportDefaultOffFormats: true)
+            .Where(path => ModelFileScanner.IsSupportedFile(path, includeMedia: true)
                 && !_scanner.IsEnabledFile(path))
             .Select(path => FileTypeCatalog.FindType(Path.GetExtension(path)))
             .OfType<FileTypeInfo>()
@@ -1469,7 +1469,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
         // Files of a type that is switched off are skipped by the scan below;
         // count them so the status can say why they did not come back.
-        var turnedOff = paths.Count(path => ModelFileScanner.IsSupportedFile(path, supportDefaultOffFormats: true)
+        var turnedOff = paths.Count(path => ModelFileScanner.IsSupportedFile(path, includeMedia: true)
             && !_scanner.IsEnabledFile(path));
 
         foreach (var path in paths)
