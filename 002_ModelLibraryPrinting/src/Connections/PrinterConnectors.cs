@@ -161,9 +161,9 @@ public sealed class MoonrakerConnector : PrinterConnectorBase
     public override async Task DeleteFileAsync(string hostAddress, string apiKey, string path, CancellationToken cancellationToken = default)
     {
         using var client = CreateClient(apiKey);
-        // The whole path is escaped as one query value, slashes included, because Moonraker takes
-        // it as a filename parameter rather than as part of the URL path.
-        using var response = await client.DeleteAsync(BuildUri(hostAddress, "/server/files/delete?root=gcodes&filename=" + Uri.EscapeDataString(path)), cancellationToken);
+        // Moonraker's route is /server/files/{root}/{filename}; each segment is escaped so folder
+        // separators stay separators.
+        using var response = await client.DeleteAsync(BuildUri(hostAddress, "/server/files/gcodes/" + string.Join('/', path.Split('/', StringSplitOptions.RemoveEmptyEntries).Select(Uri.EscapeDataString))), cancellationToken);
         response.EnsureSuccessStatusCode();
     }
 

@@ -144,6 +144,9 @@ public static partial class GCodeAnalyzer
     private static double? ParseNumber(string line, string key)
     {
         var index = line.IndexOf(key, StringComparison.OrdinalIgnoreCase);
+        // The key must start a word, so "layer_height" is not read from "first_layer_height".
+        while (index > 0 && (char.IsLetterOrDigit(line[index - 1]) || line[index - 1] == '_'))
+            index = line.IndexOf(key, index + 1, StringComparison.OrdinalIgnoreCase);
         if (index < 0)
             return null;
 
