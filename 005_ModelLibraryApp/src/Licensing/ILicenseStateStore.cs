@@ -5,7 +5,7 @@ namespace ModelLibrary.App.Licensing;
 /// </summary>
 internal interface ILicenseStateStore
 {
-    LicenseState Load();
+    LicenseState? Load();
 
     void Save(LicenseState state);
 

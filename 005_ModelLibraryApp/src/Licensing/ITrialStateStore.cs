@@ -5,7 +5,7 @@ namespace ModelLibrary.App.Licensing;
 /// </summary>
 internal interface ITrialStateStore
 {
-    TrialState Load();
+    TrialState? Load();
 
     void Save(TrialState state);
 

@@ -23,8 +23,22 @@ internal sealed record TrialActivationResponse(
     [property: JsonPropertyName("serverTimeUtc")] DateTimeOffset ServerTimeUtc,
     [property: JsonPropertyName("error")] string? Error);
 
-internal sealed class TrialEnrollmentClient(HttpClient httpClient)
+internal sealed class TrialEnrollmentClient(HttpClient httpClient) : ITrialClient
 {
+    public async Task<TrialServerStatus> CheckAsync(
+        string? token,
+        string installationId,
+        CancellationToken cancellationToken)
+    {
+        using var response = await httpClient.PostAsJsonAsync(
+            "api/trial/status",
+            new { token, installationId },
+            cancellationToken);
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadFromJsonAsync<TrialServerStatus>(cancellationToken)
+            ?? throw new HttpRequestException("The trial server returned an empty response.");
+    }
+
     /// <summary>
     /// Asks for the code that proves control of the address. Returns null when the code
     /// has been sent, or the reason for failure.
