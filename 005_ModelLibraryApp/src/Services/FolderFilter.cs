@@ -124,6 +124,33 @@ public sealed class FolderFilterState
     }
 
     /// <summary>
+    /// Replaces the rules with saved ones, the inverse of <see cref="GetRules" />. Keys are normalized
+    /// as <see cref="SetFolder" /> normalizes them, and a key that is no valid path is skipped.
+    /// </summary>
+    /// <param name="saved">Folder paths and their ticks, as GetRules returned them.</param>
+    public void Restore(IReadOnlyDictionary<string, bool> saved)
+    {
+        _rules.Clear();
+        foreach ((string path, bool selected) in saved)
+        {
+            try
+            {
+                _rules[Path.TrimEndingDirectorySeparator(Path.GetFullPath(path))] = selected;
+            }
+            catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
+            {
+                // A damaged entry is dropped; the other folders keep their ticks.
+            }
+        }
+
+        // Only false rules would hide nothing useful, as in SetFolder.
+        if (!HasSelection)
+        {
+            _rules.Clear();
+        }
+    }
+
+    /// <summary>
     /// The separator check stops "C:\Models2" from counting as below "C:\Models", while a root such
     /// as "C:\" that already ends in a separator gets no second one.
     /// </summary>
