@@ -468,12 +468,29 @@ public partial class MainWindow : ILibraryManagerHost
             placement => placement.Bounds,
             StringComparer.OrdinalIgnoreCase);
         // A path missing from the viewport gets default bounds. Keys ignore case to match the
-        // deduplicated paths.
+        // deduplicated paths. The parts of a multi-part file carry their own shown places, and
+        // parts removed from the plate are left out.
         placements = distinctPaths.ToDictionary(
             path => path,
-            path => SlicerModelPlacement.From(path, shownBounds.GetValueOrDefault(path)),
+            path => SlicerModelPlacement.From(path, shownBounds.GetValueOrDefault(path)) with { Parts = PartPlacements(path, shownBounds) },
             StringComparer.OrdinalIgnoreCase);
         return true;
+    }
+
+    private IReadOnlyList<SlicerPartPlacement>? PartPlacements(string path, Dictionary<string, System.Windows.Media.Media3D.Rect3D> shownBounds)
+    {
+        var partCount = _loadedPartCounts.GetValueOrDefault(path, 1);
+        if (partCount <= 1)
+        {
+            return null;
+        }
+
+        return Enumerable.Range(0, partCount).Select(partIndex =>
+        {
+            var key = ViewportPartKey(path, partIndex, partCount);
+            return new SlicerPartPlacement(0, 0, _removedPartKeys.Contains(key),
+                shownBounds.TryGetValue(key, out var bounds) ? new System.Numerics.Vector3((float)bounds.X, (float)bounds.Y, (float)bounds.Z) : null);
+        }).ToArray();
     }
 
     private async Task ConfirmSlicerHandoffAsync(
