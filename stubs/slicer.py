@@ -12,19 +12,19 @@ import json, math, os, re, struct, sys, zipfile
 import xml.etree.ElementTree as ElementTree
 
 FLAGS = {"--ensure-on-bed", "--export-gcode", "--allow-newer-file", "slice"}
-VALUED = {"--debug", "--arrange", "--slice", "--outputdir", "--output", "-o", "-l", "--load", "-j",
+VALUED = {"--debug", "--orient", "--arrange", "--slice", "--outputdir", "--output", "-o", "-l", "--load", "-j",
           "--load-settings", "--load-filaments"}
+NUMERIC = {"--debug", "--orient", "--arrange", "--slice"}
 
 
 def parse(argv):
     options, settings, model, index = {}, [], None, 0
     while index < len(argv):
         arg = argv[index]
-        if arg == "--orient":  # Bambu Studio passes it bare, the Orca family with a value
-            index += 2 if index + 1 < len(argv) and argv[index + 1].isdigit() else 1
-            continue
         if arg in VALUED and index + 1 < len(argv):
             value = argv[index + 1]
+            if arg in NUMERIC and not value.isdigit():  # the next token is taken as the value, as the real command line does
+                raise ValueError("invalid value for %s: %s" % (arg, value))
             if arg in ("--load", "-j", "--load-settings", "--load-filaments"):
                 settings.extend(path for path in value.split(";") if path)
             elif arg == "-l":
@@ -102,7 +102,11 @@ def read_model(path):
 
 
 def main(argv):
-    options, settings_paths, model = parse(argv)
+    try:
+        options, settings_paths, model = parse(argv)
+    except ValueError as error:
+        print("error: %s" % error, file=sys.stderr)
+        return 1
     if not model or not os.path.isfile(model):
         print("error: model file not found: %s" % model, file=sys.stderr)
         return 1

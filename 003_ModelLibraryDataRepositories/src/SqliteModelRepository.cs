@@ -792,9 +792,11 @@ public sealed class SqliteModelRepository : IModelRepository
             var existingId = await FindCategoryIdAsync(connection, trimmed, cancellationToken);
             if (existingId is not null)
             {
-                // The returned name is the caller's trimmed input, which may differ in case from
-                // the stored name.
-                return new Category(existingId.Value, trimmed);
+                // The stored name is returned, whatever the case of the caller's input.
+                await using var nameCommand = connection.CreateCommand();
+                nameCommand.CommandText = "SELECT Name FROM Categories WHERE Id = $id;";
+                nameCommand.Parameters.AddWithValue("$id", existingId.Value.ToString());
+                return new Category(existingId.Value, (string)(await nameCommand.ExecuteScalarAsync(cancellationToken))!);
             }
 
             var id = Guid.NewGuid();

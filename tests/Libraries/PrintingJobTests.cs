@@ -6,7 +6,7 @@ namespace ModelLibrary.Tests.Printing;
 public sealed class PrintingJobTests
 {
     private const string GCode = """
-        ; estimated printing time (normal mode) = 1h 2m 3s
+        ; estimated printing time (normal mode) = 1d 2h 3m 4s
         ; filament used [mm] = 1234.5
         ; filament used [g] = 3.7
         ; total layer number: 40
@@ -27,7 +27,7 @@ public sealed class PrintingJobTests
         using var temp = new PrintingTemp();
         var metadata = await GCodeAnalyzer.AnalyzeAsync(temp.Write("job.gcode", GCode));
 
-        Assert.Equal(TimeSpan.FromSeconds(3723), metadata.EstimatedPrintTime);
+        Assert.Equal(new TimeSpan(1, 2, 3, 4), metadata.EstimatedPrintTime);
         Assert.Equal((1234.5, 3.7, 40, 0.15), (metadata.FilamentLengthMm, metadata.FilamentWeightGrams, metadata.LayerCount, metadata.LayerHeightMm));
         Assert.Equal((215d, 60d), (metadata.NozzleTemperatureC, metadata.BedTemperatureC));
         Assert.Equal((100d, 60d, 6d), (metadata.WidthMm, metadata.DepthMm, metadata.MaxZ));

@@ -146,6 +146,18 @@ public sealed class PrintingSlicerTests
         Assert.EndsWith("combined-plate.3mf", Assert.Single(combined.ModelPaths));
         Assert.Equal(3, combined.DistinctColorIntentCount);
         Assert.Equal(3, Elements(combined.ModelPaths[0], "mesh").Count());
+
+        // Each part takes the colour of its own colour group, and an empty item yields no part,
+        // so removing the second part removes the item it came from.
+        var groups = temp.Combine("groups.3mf");
+        TestFiles.ThreeMf(groups, "<resources>" + string.Concat(new[] { "#FF0000", "#00FF00", "#0000FF" }.Select((color, index) =>
+            $"<m:colorgroup id=\"{index + 1}\"><m:color color=\"{color}\"/></m:colorgroup><object id=\"{index + 4}\" type=\"model\" pid=\"{index + 1}\" pindex=\"0\">{TestFiles.MeshXml()}</object>"))
+            + "<object id=\"9\" type=\"model\"><mesh><vertices/><triangles/></mesh></object></resources><build><item objectid=\"9\"/><item objectid=\"4\"/><item objectid=\"5\"/><item objectid=\"6\"/></build>");
+        var plate = await service.PrepareCombinedAsync([groups]);
+        Assert.Equal(["#FF0000", "#00FF00", "#0000FF"], Elements(plate.ModelPaths[0], "color").Select(color => (string?)color.Attribute("color")));
+        var removed = await service.PrepareAsync([groups], SlicerHandoffMode.SeparateModelsOnPlate,
+            new Dictionary<string, SlicerModelPlacement> { [groups] = new(Parts: [new(0, 0), new(0, 0, Removed: true), new(0, 0)]) });
+        Assert.Equal(["9", "4", "6"], Elements(removed.ModelPaths[0], "item").Select(item => (string?)item.Attribute("objectid")));
     }
 
     private static IEnumerable<XElement> Elements(string threeMf, string localName)

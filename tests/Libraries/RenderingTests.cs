@@ -313,8 +313,13 @@ public sealed class RenderingTests : IDisposable
 
         ThreeMfGroupWriter.Write(path, [Tetra(), Tetra(15), Tetra()], arrangementGroups: [7, 7, 8]);
         var minX = (await new ThreeMfModelLoader().LoadPartsAsync(path)).Select(part => ModelBounds.FromVertices(part.Geometry.Vertices).MinX).ToArray();
-
         Assert.Equal(15f, minX[1] - minX[0], 3);
+
+        // Too wide for the bed as arranged, so it is re-packed, and the group keeps its spacing.
+        var wide = new ModelGeometry([0, 0, 0, 100, 0, 0, 0, 40, 0, 0, 0, 10], TestFiles.TetraIndices);
+        Assert.True(ThreeMfGroupWriter.Write(path, [Tetra(), Tetra(20), wide], arrangementGroups: [7, 7, 8], bedSize: new Vector2(150, 50)));
+        minX = (await new ThreeMfModelLoader().LoadPartsAsync(path)).Select(part => ModelBounds.FromVertices(part.Geometry.Vertices).MinX).ToArray();
+        Assert.Equal(20f, minX[1] - minX[0], 3);
         Assert.False(ThreeMfGroupWriter.Write(path, [Tetra(), Tetra(15), Tetra()], bedSize: new Vector2(20, 20)));
     }
 }

@@ -87,7 +87,7 @@ public sealed class RepositoryTests : IDisposable
 
         await repository.DeleteCategoryAsync(pla.Id);
         Assert.Empty((await repository.GetAllAsync()).Single().Categories);
-        Assert.Equal(resin.Id, (await repository.GetOrCreateCategoryAsync("resin")).Id);
+        Assert.Equal(resin, await repository.GetOrCreateCategoryAsync("resin"));
         Assert.Equal(["Resin"], (await repository.GetAllCategoriesAsync()).Select(c => c.Name));
         await Assert.ThrowsAsync<ArgumentException>(() => repository.GetOrCreateCategoryAsync("  "));
     }

@@ -172,12 +172,13 @@ public static partial class GCodeAnalyzer
             !line.Contains("estimated_print_time", StringComparison.OrdinalIgnoreCase))
             return null;
 
+        var days = ParseUnit(line, 'd');
         var hours = ParseUnit(line, 'h');
         var minutes = ParseUnit(line, 'm');
         var seconds = ParseUnit(line, 's');
-        // Example: "1h 2m 3s" gives 3600 + 120 + 3 = 3723 seconds. A missing unit counts as zero,
-        // and a total of zero yields null.
-        var total = hours * 3600 + minutes * 60 + seconds;
+        // Example: "1d 1h 2m 3s" gives 86400 + 3600 + 120 + 3 = 90123 seconds. A missing unit
+        // counts as zero, and a total of zero yields null.
+        var total = days * 86400L + hours * 3600 + minutes * 60 + seconds;
         return total > 0 ? TimeSpan.FromSeconds(total) : null;
     }
 

@@ -34,7 +34,7 @@ public sealed class BambuStudioAdapter : ISlicerAdapter
         var arguments = new List<string>
         {
             "--debug", "2",
-            "--orient",
+            "--orient", "1",
             "--arrange", "1",
             "--slice", "0",
             "--outputdir", outputDirectory

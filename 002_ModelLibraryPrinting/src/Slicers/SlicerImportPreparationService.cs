@@ -179,9 +179,9 @@ public sealed class SlicerImportPreparationService
                         for (var movableIndex = 0; movableIndex < movableIndexes.Length; movableIndex++)
                             moves[movableIndexes[movableIndex]] = centers[movableIndex];
                     }
-                    // The moves array is indexed like the model's items, which is how
-                    // CreatePositionedThreeMf pairs move and item.
-                    CreatePositionedThreeMf(sourcePath2, destination, placement, scale, moves, cancellationToken);
+                    // The moves array is indexed like the loaded parts; each part's item index
+                    // pairs its move and removal with its item.
+                    CreatePositionedThreeMf(sourcePath2, destination, placement, scale, moves, parts.Select(part => part.ItemIndex).ToArray(), cancellationToken);
                     preparedPaths.Add(sourcePath, destination);
                     continue;
                 }
@@ -368,7 +368,7 @@ public sealed class SlicerImportPreparationService
     /// Rewrites only the item transforms of the root model part. Every other entry is copied byte
     /// for byte.
     /// </summary>
-    private static void CreatePositionedThreeMf(string sourcePath, string destinationPath, SlicerModelPlacement placement, double scale, IReadOnlyList<Vector3> moves, CancellationToken cancellationToken)
+    private static void CreatePositionedThreeMf(string sourcePath, string destinationPath, SlicerModelPlacement placement, double scale, IReadOnlyList<Vector3> moves, int[] partItems, CancellationToken cancellationToken)
     {
         // ZipArchiveMode.Create on an existing file would not start from an empty archive, so the
         // old output is removed first.
@@ -406,7 +406,9 @@ public sealed class SlicerImportPreparationService
                 // with the model.
                 if (!ModelScaling.IsIdentity(scale))
                     for (var matrixIndex = 0; matrixIndex < matrix.Length; matrixIndex++) matrix[matrixIndex] *= (float)scale;
-                var move = index < moves.Count ? moves[index] : Vector3.Zero;
+                // Items that the loader skips as empty have no part, and so no move.
+                var partIndex = Array.IndexOf(partItems, index);
+                var move = partIndex >= 0 && partIndex < moves.Count ? moves[partIndex] : Vector3.Zero;
                 // Elements 9–11 of the 3x4 matrix are the translation. Dividing converts
                 // millimetres to model units; e.g. a 25.4 mm move in an inch model adds 1.
                 matrix[9] += move.X / unitScale;
@@ -417,10 +419,9 @@ public sealed class SlicerImportPreparationService
                 items[index].SetAttributeValue("transform", string.Join(' ', matrix.Select(value => value.ToString("R", CultureInfo.InvariantCulture))));
             }
 
-            // Removal runs after the transform loop so item indexes still line up with the moves
-            // list.
+            // Removal runs after the transform loop so item indexes still line up with the parts.
             for (var index = 0; index < items.Length; index++)
-                if (IsRemoved(placement, index)) items[index].Remove();
+                if (Array.IndexOf(partItems, index) is >= 0 and var partIndex && IsRemoved(placement, partIndex)) items[index].Remove();
             document.Save(write, SaveOptions.DisableFormatting);
         }
     }
@@ -470,15 +471,13 @@ public sealed class SlicerImportPreparationService
             || placement.Parts?.Any(part => part.Removed || Math.Abs(part.OffsetX) > .0001 || Math.Abs(part.OffsetY) > .0001) == true;
 
     /// <summary>
-    /// Precedence: the part's index into the file's colour list, then the mesh's own colour, then
-    /// the file's primary colour. A negative or out-of-range index skips the first step.
+    /// Precedence: the mesh's own colour, which the loader reads from the part's own colour group,
+    /// then the file's primary colour.
     /// </summary>
     private static string? PartColor(ThreeMfPart part, ThreeMfColorIntent intent)
-        => part.ColorIndex is >= 0 and var index && index < intent.Colors.Count
-            ? intent.Colors[index]
-            : part.Geometry.Color is { } color
-                ? ToHex(color)
-                : intent.PrimaryColor;
+        => part.Geometry.Color is { } color
+            ? ToHex(color)
+            : intent.PrimaryColor;
 
     private static string ToHex(ModelColor color) => $"#{color.R:X2}{color.G:X2}{color.B:X2}";
 

@@ -58,11 +58,12 @@ public sealed class ThreeMfModelLoader : IModelLoader
             return Array.Empty<ThreeMfPart>();
 
         var parts = new List<ThreeMfPart>();
-        foreach (var item in context.BuildItems)
+        for (var itemIndex = 0; itemIndex < context.BuildItems.Count; itemIndex++)
         {
             if (cancellationToken.IsCancellationRequested)
                 return Array.Empty<ThreeMfPart>();
 
+            var item = context.BuildItems[itemIndex];
             var geometry = BuildGeometry(context, new[] { item }, cancellationToken);
             if (cancellationToken.IsCancellationRequested)
                 return Array.Empty<ThreeMfPart>();
@@ -75,7 +76,7 @@ public sealed class ThreeMfModelLoader : IModelLoader
             int? propertyIndex = itemPart is not null && itemPart.Objects.TryGetValue(item.ObjectId, out var itemObject) && itemObject.PropertyIndex >= 0
                 ? itemObject.PropertyIndex
                 : null;
-            parts.Add(new ThreeMfPart(geometry with { Color = ResolveItemColor(context, item, cancellationToken) }, propertyIndex));
+            parts.Add(new ThreeMfPart(geometry with { Color = ResolveItemColor(context, item, cancellationToken) }, propertyIndex, itemIndex));
         }
         return cancellationToken.IsCancellationRequested ? Array.Empty<ThreeMfPart>() : parts;
     }

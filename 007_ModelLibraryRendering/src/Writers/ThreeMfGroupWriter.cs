@@ -109,9 +109,9 @@ public static class ThreeMfGroupWriter
                 offsets[index] += lift;
             }
 
-            // Every object index is passed, so the fit check covers the whole layout rather than a
-            // subset.
-            fitted = PlateArranger.FitOnBed(offsets, bounds, Enumerable.Range(0, offsets.Length).ToArray(), bed.X, bed.Y);
+            // The arrangement groups are passed so a re-pack keeps each group together; without
+            // groups every object packs on its own.
+            fitted = PlateArranger.FitOnBed(offsets, bounds, validGroups ?? Enumerable.Range(0, offsets.Length).ToArray(), bed.X, bed.Y);
         }
 
         // ZipArchiveMode.Create opens the file with CreateNew, so an existing file at the
