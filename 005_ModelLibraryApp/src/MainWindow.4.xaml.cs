@@ -137,7 +137,19 @@ public partial class MainWindow : System.Windows.Window, ILibraryManagerHost
         {
             Owner = this
         };
-        dialog.ShowDialog();
+        // A renamed or deleted category leaves the box's list, which must not save "no category"
+        // for the selected models; the box shows the selection's category again afterwards.
+        _updatingCategoryBox = true;
+        try
+        {
+            dialog.ShowDialog();
+        }
+        finally
+        {
+            _updatingCategoryBox = false;
+        }
+
+        SyncCategoryBox(_viewModel.SelectedModel ?? ModelList.SelectedItems.OfType<ModelItem>().FirstOrDefault());
     }
 
 }

@@ -779,7 +779,9 @@ public partial class MainWindow : Window, ILibraryManagerHost
         _openedEmbroideryPath = null;
         SyncCategoryBox(null);
         HidePdfView();
+        HideVideoView();
         ModelPreview.ClearModel();
+        SyncRemovedParts();
         UpdateWireframeApproximationHint();
         UpdateScaleControls(null);
         _viewModel.SetSelectedProperties([]);
