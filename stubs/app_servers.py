@@ -2,8 +2,7 @@
 """Stand-ins for the three servers the program's start talks to, one per run:
   license  the licence service (the calls of DodoLicenseClient). It always refuses: activate and
            deactivate answer 404 with a JSON message, validate answers {"valid": false}.
-  trial    the trial server (TrialEnrollmentClient). It refuses: status answers active false,
-           request-code and activate answer ok false with an error.
+  trial    the trial server (TrialEnrollmentClient). It refuses: status answers active false.
   update   the update server: GET of any path serves the manifest file (--manifest, by default
            update-manifest.json beside this script).
 Started by the tests:
@@ -61,8 +60,6 @@ class Handler(BaseHTTPRequestHandler):
             self.reply(404, {"code": "NOT_FOUND", "message": "License key %r was not found." % body.get("license_key")})
         elif route == ("trial", "/api/trial/status"):
             self.reply(200, {"active": False, "serverTimeUtc": now()})
-        elif route in (("trial", "/api/trial/request-code"), ("trial", "/api/trial/activate")):
-            self.reply(403, {"ok": False, "error": "Free trials are not available.", "serverTimeUtc": now()})
         else:
             self.reply(404, {"message": "No such route."})
 

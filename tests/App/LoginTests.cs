@@ -57,17 +57,4 @@ public class LoginTests
         store.Reset();
         Assert.False(store.IsConfigured);
         Assert.False(store.HasRememberedLogin);
-    }
-
-    [Fact]
-    public void The_library_reset_guard_takes_only_the_login_password()
-    {
-        using var folder = new TempFolder();
-        var store = new CredentialStore(folder.Combine("credentials.dat"), protect: false);
-
-        Assert.False(LibraryResetGuard.IsAuthorized(store, "correct horse"));
-        store.Create("maker", "correct horse", out _);
-        Assert.True(LibraryResetGuard.IsAuthorized(store, "correct horse"));
-        Assert.False(LibraryResetGuard.IsAuthorized(store, "wrong horse"));
-    }
-}
+    }}

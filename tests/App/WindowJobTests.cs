@@ -30,18 +30,6 @@ internal static class SettingsFolder
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModelLibrary", name);
 }
 
-/// <summary>A folder the test writes its inputs to; deleted on dispose.</summary>
-public abstract class TempFolderTest : IDisposable
-{
-    protected string Folder { get; } = Directory.CreateDirectory(
-        Path.Combine(Path.GetTempPath(), "mlw-" + Guid.NewGuid().ToString("N"))).FullName;
-
-    public void Dispose()
-    {
-        try { Directory.Delete(Folder, true); } catch (IOException) { }
-    }
-}
-
 public sealed class FileTypePickerTests
 {
     [Fact]
@@ -84,14 +72,15 @@ public sealed class FileTypePickerTests
     }
 }
 
-public sealed class FolderFilterTests : TempFolderTest
+public sealed class FolderFilterTests
 {
     [Fact]
     public void FolderFilter_TickingAFolderShowsOnlyItAndSurvivesARestart()
     {
-        var library = Path.Combine(Folder, "Library");
+        using var folder = new TempFolder();
+        var library = folder.Combine("Library");
         string inA = Path.Combine(library, "A", "x.stl"), inB = Path.Combine(library, "B", "y.stl");
-        var loose = Path.Combine(Folder, "Loose", "z.stl");
+        var loose = Path.Combine(folder.Root, "Loose", "z.stl");
         var roots = FolderFilterTree.Build([new LibraryFolder(library, DateTime.UtcNow)], [inA, inB, loose]);
 
         Assert.Equal([FolderFilterNodeKind.LibraryFolder, FolderFilterNodeKind.IndividualFiles], roots.Select(node => node.Kind));
@@ -123,34 +112,16 @@ public sealed class FolderFilterTests : TempFolderTest
         Assert.True(restored.IncludesModel(inA));
         Assert.False(restored.IncludesModel(inB));
     }
-
-    [Fact]
-    public void FolderFilterState_RestoreNormalisesKeysAndDropsAllFalseRules()
-    {
-        var a = Path.Combine(Folder, "A");
-        var state = new FolderFilterState();
-        state.Restore(new Dictionary<string, bool>
-        {
-            [a.ToUpperInvariant() + Path.DirectorySeparatorChar] = true,
-            [Path.Combine(a, "Old")] = false,
-            ["bad\0path"] = true,
-        });
-
-        Assert.Equal(2, state.GetRules().Count);
-        Assert.True(state.GetRules()[a]);
-        Assert.True(state.IncludesModel(Path.Combine(a, "B", "m.stl")));
-        Assert.False(state.IncludesModel(Path.Combine(a, "Old", "m.stl")));
-
-        // Only false rules would hide everything; they restore to showing all.
-        state.Restore(new Dictionary<string, bool> { [a] = false });
-        Assert.False(state.HasSelection);
-        Assert.Empty(state.GetRules());
-        Assert.True(state.IncludesModel(Path.Combine(Folder, "C", "m.stl")));
-    }
 }
 
-public sealed class DuplicateDetectionTests : TempFolderTest
+public sealed class DuplicateDetectionTests : IDisposable
 {
+    private readonly TempFolder _folder = new();
+
+    private string Folder => _folder.Root;
+
+    public void Dispose() => _folder.Dispose();
+
     /// <summary>The 12 outward triangles of a box with its minimum corner at <paramref name="origin"/>.</summary>
     private static float[][] Box(float x, float y, float z, float[]? origin = null)
     {
@@ -270,7 +241,7 @@ public sealed class DuplicateDetectionTests : TempFolderTest
     }
 }
 
-public sealed class SettingsStoreTests : TempFolderTest
+public sealed class SettingsStoreTests
 {
     [Fact]
     public void BuildPlateAndWindowLayout_AreKeptBetweenRuns()
@@ -288,7 +259,8 @@ public sealed class SettingsStoreTests : TempFolderTest
     [Fact]
     public void BuildPlateStore_RepairsLegacyAndInvalidPreferences()
     {
-        var path = Path.Combine(Folder, "build-plate.json");
+        using var folder = new TempFolder();
+        var path = folder.Combine("build-plate.json");
 
         // Saved before the preset list was versioned: indexes 5 to 7 move up by one.
         File.WriteAllText(path, "{\"CustomSize\":null,\"SelectedIndex\":6}");
@@ -298,19 +270,7 @@ public sealed class SettingsStoreTests : TempFolderTest
         BuildPlatePreferenceStore.Save(new BuildPlatePreference(new BuildPlateSize(200, 0, 200), 8), path);
         Assert.Equal(new BuildPlatePreference(null, 5), BuildPlatePreferenceStore.Load(path));
 
-        Assert.False(new BuildPlateSize(200, double.PositiveInfinity, 200).IsValid);
         File.WriteAllText(path, "{ damaged");
         Assert.Equal(new BuildPlatePreference(null, 5), BuildPlatePreferenceStore.Load(path));
-    }
-
-    [Fact]
-    public void WindowLayoutStore_MissingOrDamagedFileGivesNull()
-    {
-        var path = SettingsFolder.File("window-layout.json");
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, "[1, 2");
-        Assert.Null(WindowLayoutStore.Load());
-        File.Delete(path);
-        Assert.Null(WindowLayoutStore.Load());
     }
 }

@@ -8,7 +8,6 @@ public sealed class EmbroideryTests : IDisposable
 
     public void Dispose() => _dir.Dispose();
 
-    // Job 6: read a DST design and render its thumbnail.
     [Fact]
     public void DstReader_DecodesStitchesAndTheThumbnailDrawsThem()
     {

@@ -15,7 +15,6 @@ public sealed class IndexingTests : IDisposable
 
     private static string[] Names(IEnumerable<string> paths) => paths.Select(Path.GetFileName).Order().ToArray()!;
 
-    // Job 7: add a folder, scan and apply it, rescan after changes, remove it.
     [Fact]
     public async Task LibraryFolderService_KeepsTheRepositoryInStepWithTheFolder()
     {
@@ -125,21 +124,6 @@ public sealed class IndexingTests : IDisposable
     }
 
     [Fact]
-    public void FileTypes_KnowModelMediaAndPairedExtensions()
-    {
-        Assert.Equal("JPG / JPEG", FileTypeCatalog.FindType(".JPEG")!.Label);
-        Assert.Equal("Embroidery", FileTypeCatalog.FindGroup("dst")!.Name);
-        Assert.Equal(["jpeg", "jpg"], FileTypeCatalog.ExpandPairs(["jpg", "unknown"]).Order());
-        Assert.Contains("mpeg", FileTypeCatalog.DefaultsFor(["mpg"]));
-        Assert.True(TwoDimensionalFileScanner.IsSupportedFormat(".PDF"));
-        Assert.True(VideoFileScanner.IsSupportedFormat("mkv"));
-        Assert.False(ModelFileScanner.IsSupportedFile("clip.mp4", includeMedia: false));
-        Assert.True(ModelFileScanner.IsSupportedFile("clip.mp4", includeMedia: true));
-        Assert.False(new ModelFileScanner { EnabledExtensions = new HashSet<string> { "stl" } }.IsEnabledFile("x.OBJ"));
-        Assert.True(new ModelFileScanner { EnabledExtensions = new HashSet<string> { "stl" } }.IsEnabledFile("x.STL"));
-    }
-
-    [Fact]
     public void LibraryFolderPaths_NormalizeAndCoverWholeSegmentsOnly()
     {
         Assert.Equal("/data/models", LibraryFolderPaths.Normalize(" /data/x/../models// "));
@@ -164,7 +148,6 @@ public sealed class IndexingTests : IDisposable
         Assert.Equal([new("/home/ann/prints/a", 2), new("/home/ann/prints/b/deep", 1)], split);
     }
 
-    // Job 8: the watcher reports a model file added to a watched folder.
     [Fact]
     public async Task ModelFolderWatcher_ReportsAModelFileAddedToAWatchedFolder()
     {

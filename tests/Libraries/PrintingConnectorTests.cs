@@ -15,15 +15,15 @@ public sealed class PrintingConnectorTests
     [InlineData(PrinterConnectionType.PrusaLink, "PRINTING", "PAUSED", "IDLE")]
     public async Task A_printer_server_takes_files_runs_the_job_and_reports_it(PrinterConnectionType type, string printing, string paused, string afterCancel)
     {
-        using var temp = new PrintingTemp();
-        using var printer = new PrinterStandIn(temp.Combine("printer"), Key);
+        using var temp = new TempDir();
+        using var printer = new PrinterStandIn(temp.File("printer"), Key);
         var host = printer.Address;
         var connector = PrinterConnectorFactory.Create(type);
 
         await connector.TestConnectionAsync(host, Key);
-        await connector.UploadGCodeAsync(host, Key, temp.Write("stored.gcode", GCode), startPrint: false);
+        await connector.UploadGCodeAsync(host, Key, temp.File("stored.gcode", GCode), startPrint: false);
         var reports = new List<TransferProgress>();
-        await connector.UploadGCodeWithProgressAsync(host, Key, temp.Write("part.gcode", GCode), startPrint: true, new SynchronousProgress(reports));
+        await connector.UploadGCodeWithProgressAsync(host, Key, temp.File("part.gcode", GCode), startPrint: true, new SynchronousProgress(reports));
         Assert.Equal(100, reports[^1].Percent);
 
         var status = await connector.GetStatusAsync(host, Key);
@@ -50,12 +50,12 @@ public sealed class PrintingConnectorTests
     [Fact]
     public async Task Prusa_Connect_uploads_and_starts_through_the_address_in_the_profile()
     {
-        using var temp = new PrintingTemp();
-        using var printer = new PrinterStandIn(temp.Combine("printer"), Key);
+        using var temp = new TempDir();
+        using var printer = new PrinterStandIn(temp.File("printer"), Key);
         var connector = PrinterConnectorFactory.Create(PrinterConnectionType.PrusaConnect);
 
         await connector.TestConnectionAsync(printer.Address, Key);
-        await connector.UploadGCodeAsync(printer.Address, Key, temp.Write("connect.gcode", GCode), startPrint: true);
+        await connector.UploadGCodeAsync(printer.Address, Key, temp.File("connect.gcode", GCode), startPrint: true);
 
         Assert.True(File.Exists(Path.Combine(printer.Storage, "connect.gcode")));
         Assert.Equal("Printing", (await PrinterConnectorFactory.Create(PrinterConnectionType.OctoPrint).GetStatusAsync(printer.Address, Key)).State);
@@ -64,14 +64,14 @@ public sealed class PrintingConnectorTests
     [Fact]
     public async Task Snapmaker_pairs_for_a_token_then_uploads_and_starts_with_it()
     {
-        using var temp = new PrintingTemp();
-        using var printer = new PrinterStandIn(temp.Combine("printer"));
+        using var temp = new TempDir();
+        using var printer = new PrinterStandIn(temp.File("printer"));
         var connector = (SnapmakerLubanConnector)PrinterConnectorFactory.Create(PrinterConnectionType.SnapmakerLuban);
 
         var token = await connector.ConnectAndGetTokenAsync(printer.Address, string.Empty);
         Assert.Equal(token, await connector.ConnectAndGetTokenAsync(printer.Address, token));
-        await connector.UploadGCodeAsync(printer.Address, token, temp.Write("plain.gcode", GCode), startPrint: false);
-        await connector.UploadGCodeAsync(printer.Address, token, temp.Write("snap.gcode", GCode), startPrint: true);
+        await connector.UploadGCodeAsync(printer.Address, token, temp.File("plain.gcode", GCode), startPrint: false);
+        await connector.UploadGCodeAsync(printer.Address, token, temp.File("snap.gcode", GCode), startPrint: true);
 
         Assert.True(File.Exists(Path.Combine(printer.Storage, "plain.gcode")));
         var status = await PrinterConnectorFactory.Create(PrinterConnectionType.Moonraker).GetStatusAsync(printer.Address, string.Empty);
@@ -85,12 +85,12 @@ public sealed class PrintingConnectorTests
         var port = Environment.GetEnvironmentVariable("BAMBU_FTPS_PORT") ?? "9990";
         var code = Environment.GetEnvironmentVariable("BAMBU_ACCESS_CODE") ?? "12345678";
         var root = Environment.GetEnvironmentVariable("BAMBU_FTPS_ROOT") ?? "/var/lib/bambu-ftps";
-        using var temp = new PrintingTemp();
+        using var temp = new TempDir();
         var name = $"bambu-{Guid.NewGuid():N}.3mf";
         var connector = PrinterConnectorFactory.Create(PrinterConnectionType.BambuLan);
 
         await connector.TestConnectionAsync("127.0.0.1:" + port, code);
-        await connector.UploadGCodeWithProgressAsync("127.0.0.1:" + port, code, temp.Write(name, "plate"), startPrint: false);
+        await connector.UploadGCodeWithProgressAsync("127.0.0.1:" + port, code, temp.File(name, "plate"), startPrint: false);
 
         try
         {
@@ -107,30 +107,30 @@ public sealed class PrintingConnectorTests
     [Fact]
     public async Task Folder_export_copies_any_file_into_an_existing_folder()
     {
-        using var temp = new PrintingTemp();
-        var destination = Directory.CreateDirectory(temp.Combine("usb")).FullName;
+        using var temp = new TempDir();
+        var destination = Directory.CreateDirectory(temp.File("usb")).FullName;
         var connector = PrinterConnectorFactory.Create(PrinterConnectionType.FileTransfer);
 
         await connector.TestConnectionAsync(destination, string.Empty);
-        await connector.UploadGCodeWithProgressAsync(destination, string.Empty, temp.Stl("part.stl", 1, 1, 1), startPrint: false);
-        await connector.UploadGCodeAsync(destination, string.Empty, temp.Stl("part.stl", 2, 2, 2), startPrint: false);
+        await connector.UploadGCodeWithProgressAsync(destination, string.Empty, temp.File("part.stl", "first"), startPrint: false);
+        await connector.UploadGCodeAsync(destination, string.Empty, temp.File("part.stl", "second"), startPrint: false);
 
         Assert.Equal([Path.Combine(destination, "part.stl")], Directory.GetFiles(destination));
-        Assert.Equal(File.ReadAllBytes(temp.Combine("part.stl")), File.ReadAllBytes(Path.Combine(destination, "part.stl")));
-        await Assert.ThrowsAsync<DirectoryNotFoundException>(() => connector.TestConnectionAsync(temp.Combine("absent"), string.Empty));
+        Assert.Equal(File.ReadAllBytes(temp.File("part.stl")), File.ReadAllBytes(Path.Combine(destination, "part.stl")));
+        await Assert.ThrowsAsync<DirectoryNotFoundException>(() => connector.TestConnectionAsync(temp.File("absent"), string.Empty));
     }
 
     [Fact]
     public async Task Connectors_report_refused_credentials_and_requests_they_cannot_serve()
     {
-        using var temp = new PrintingTemp();
-        using var printer = new PrinterStandIn(temp.Combine("printer"), Key);
-        var gcode = temp.Write("a.gcode", GCode);
+        using var temp = new TempDir();
+        using var printer = new PrinterStandIn(temp.File("printer"), Key);
+        var gcode = temp.File("a.gcode", GCode);
 
         var prusaLink = PrinterConnectorFactory.Create(PrinterConnectionType.PrusaLink);
         Assert.Contains("rejected the API key", (await Assert.ThrowsAsync<InvalidOperationException>(() => prusaLink.TestConnectionAsync(printer.Address, "wrong"))).Message);
         Assert.Contains("no active print job", (await Assert.ThrowsAsync<InvalidOperationException>(() => prusaLink.PauseAsync(printer.Address, Key))).Message);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => prusaLink.UploadGCodeAsync(printer.Address, Key, temp.Write("a.txt", ""), false));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => prusaLink.UploadGCodeAsync(printer.Address, Key, temp.File("a.txt", ""), false));
         await Assert.ThrowsAsync<HttpRequestException>(() => PrinterConnectorFactory.Create(PrinterConnectionType.OctoPrint).TestConnectionAsync(printer.Address, "wrong"));
         await Assert.ThrowsAsync<InvalidOperationException>(() => PrinterConnectorFactory.Create(PrinterConnectionType.PrusaConnect).UploadGCodeAsync(printer.Address, "", gcode, false));
 

@@ -15,28 +15,28 @@ public sealed class PrintingDiscoveryTests
     [Fact]
     public void Installed_slicers_and_their_profiles_are_found_in_a_folder_layout()
     {
-        using var temp = new PrintingTemp();
+        using var temp = new TempDir();
         foreach (var file in new[] { "UltiMaker Cura 5.8/CuraEngine.exe", "UltiMaker Cura/5.8/CuraEngine.exe", "UltiMaker Cura/5.8/UltiMaker-Cura.exe",
                      "Snapmaker Luban 4.9/resources/CuraEngine.exe", "Snapmaker Luban 4.9/resources/LunarSlicer.exe",
                      "Creality Print 6.0/CrealityPrint.exe", "Snapmaker Orca/2.1/Snapmaker Orca.exe" })
-            temp.Write("programs/" + file, "");
-        var discovery = new SlicerDiscoveryService([temp.Combine("programs"), temp.Combine("no such folder")]);
+            temp.File("programs/" + file, "");
+        var discovery = new SlicerDiscoveryService([temp.File("programs"), temp.File("no such folder")]);
 
-        Assert.Equal([temp.Combine("programs", "UltiMaker Cura", "5.8", "CuraEngine.exe")], discovery.FindExecutables("Ultimaker Cura"));
-        Assert.Equal([temp.Combine("programs", "UltiMaker Cura", "5.8", "UltiMaker-Cura.exe")], discovery.FindGuiExecutables("Ultimaker Cura"));
+        Assert.Equal([temp.File("programs/UltiMaker Cura/5.8/CuraEngine.exe")], discovery.FindExecutables("Ultimaker Cura"));
+        Assert.Equal([temp.File("programs/UltiMaker Cura/5.8/UltiMaker-Cura.exe")], discovery.FindGuiExecutables("Ultimaker Cura"));
         Assert.Equal(["LunarSlicer.exe", "CuraEngine.exe"], discovery.FindExecutables("Snapmaker Luban").Select(Path.GetFileName));
         Assert.Single(discovery.FindExecutables("Creality Print"));
         Assert.Single(discovery.FindGuiExecutables("Snapmaker Orca"));
         Assert.Empty(discovery.FindExecutables("Unknown Slicer"));
 
         // Profiles are searched under the user's application-data folders (XDG folders here).
-        temp.Write("config/OrcaSlicer/user/default/machine/My printer.json", "{}");
-        temp.Write("data/OrcaSlicer/user/default/process/Fine.json", "{}");
-        temp.Write("config/OrcaSlicer/user/default/filament/notes.txt", "");
-        temp.Write("config/PrusaSlicer/printer/MK4.ini", "");
+        temp.File("config/OrcaSlicer/user/default/machine/My printer.json", "{}");
+        temp.File("data/OrcaSlicer/user/default/process/Fine.json", "{}");
+        temp.File("config/OrcaSlicer/user/default/filament/notes.txt", "");
+        temp.File("config/PrusaSlicer/printer/MK4.ini", "");
         var saved = (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), Environment.GetEnvironmentVariable("XDG_DATA_HOME"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", temp.Combine("config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp.Combine("data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", temp.File("config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp.File("data"));
         try
         {
             Assert.Equal(["My printer.json", "Fine.json"], discovery.FindProfiles("OrcaSlicer").Select(Path.GetFileName));

@@ -24,8 +24,8 @@ public sealed class PrintingJobTests
     [Fact]
     public async Task A_sliced_job_is_analysed_and_preflighted_against_the_profile()
     {
-        using var temp = new PrintingTemp();
-        var metadata = await GCodeAnalyzer.AnalyzeAsync(temp.Write("job.gcode", GCode));
+        using var temp = new TempDir();
+        var metadata = await GCodeAnalyzer.AnalyzeAsync(temp.File("job.gcode", GCode));
 
         Assert.Equal(new TimeSpan(1, 2, 3, 4), metadata.EstimatedPrintTime);
         Assert.Equal((1234.5, 3.7, 40, 0.15), (metadata.FilamentLengthMm, metadata.FilamentWeightGrams, metadata.LayerCount, metadata.LayerHeightMm));
@@ -41,8 +41,8 @@ public sealed class PrintingJobTests
     [Fact]
     public async Task Preflight_blocks_a_busy_printer_and_an_oversized_print_and_warns_when_the_size_is_unknown()
     {
-        using var temp = new PrintingTemp();
-        var metadata = await GCodeAnalyzer.AnalyzeAsync(temp.Write("job.gcode", GCode));
+        using var temp = new TempDir();
+        var metadata = await GCodeAnalyzer.AnalyzeAsync(temp.File("job.gcode", GCode));
 
         var busy = PrintPreflightService.Validate(new PrinterProfile(), metadata, printerBusy: true);
         Assert.False(busy.CanPrint);
@@ -50,7 +50,7 @@ public sealed class PrintingJobTests
         var small = PrintPreflightService.Validate(new PrinterProfile { BedWidthMm = 80, BuildHeightMm = 5 }, metadata, printerBusy: false);
         Assert.Equal(2, small.Issues.Count(issue => issue.Severity == PreflightSeverity.Error));
 
-        var project = await GCodeAnalyzer.AnalyzeAsync(temp.Write("plate.3mf", "PK"));
+        var project = await GCodeAnalyzer.AnalyzeAsync(temp.File("plate.3mf", "PK"));
         Assert.Null(project.WidthMm);
         var unknown = PrintPreflightService.Validate(new PrinterProfile(), project, printerBusy: false);
         Assert.True(unknown.CanPrint);
@@ -60,17 +60,17 @@ public sealed class PrintingJobTests
     [Fact]
     public async Task Printer_profiles_and_the_print_queue_are_stored_and_loaded()
     {
-        using var temp = new PrintingTemp();
-        var profiles = new PrinterProfileStore(temp.Combine("printer-profiles.json"));
+        using var temp = new TempDir();
+        var profiles = new PrinterProfileStore(temp.File("printer-profiles.json"));
         var profile = new PrinterProfile { Name = "Export", ConnectionType = PrinterConnectionType.FileTransfer, HandoffMode = SlicerHandoffMode.Automatic, IsDefault = true };
         await profiles.SaveAsync([profile]);
-        var queue = new PrintQueueStore(temp.Combine("print-queue.json"));
+        var queue = new PrintQueueStore(temp.File("print-queue.json"));
         await queue.SaveAsync([new PrintQueueJob { PrinterProfileId = profile.Id, ModelPath = "/models/a.stl" }]);
 
         var loaded = Assert.Single(await profiles.LoadAsync());
         Assert.Equal((profile.Id, "Export", PrinterConnectionType.FileTransfer, SlicerHandoffMode.Automatic, true), (loaded.Id, loaded.Name, loaded.ConnectionType, loaded.HandoffMode, loaded.IsDefault));
         // Stored as numbers, so the renamed members keep the values older files hold.
-        Assert.Contains("\"ConnectionType\": 6", File.ReadAllText(temp.Combine("printer-profiles.json")));
+        Assert.Contains("\"ConnectionType\": 6", File.ReadAllText(temp.File("printer-profiles.json")));
         var job = Assert.Single(await queue.LoadAsync());
         Assert.Equal((profile.Id, "/models/a.stl", PrintQueueState.Pending), (job.PrinterProfileId, job.ModelPath, job.State));
     }
@@ -78,9 +78,9 @@ public sealed class PrintingJobTests
     [Fact]
     public async Task Unreadable_stores_load_as_empty()
     {
-        using var temp = new PrintingTemp();
-        Assert.Empty(await new PrinterProfileStore(temp.Write("printer-profiles.json", "{ not json")).LoadAsync());
-        Assert.Empty(await new PrintQueueStore(temp.Write("print-queue.json", "[{")).LoadAsync());
-        Assert.Empty(await new PrintQueueStore(temp.Combine("absent.json")).LoadAsync());
+        using var temp = new TempDir();
+        Assert.Empty(await new PrinterProfileStore(temp.File("printer-profiles.json", "{ not json")).LoadAsync());
+        Assert.Empty(await new PrintQueueStore(temp.File("print-queue.json", "[{")).LoadAsync());
+        Assert.Empty(await new PrintQueueStore(temp.File("absent.json")).LoadAsync());
     }
 }

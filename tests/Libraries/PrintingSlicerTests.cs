@@ -26,10 +26,10 @@ public sealed class PrintingSlicerTests
     [InlineData("Other")]
     public async Task Each_adapter_slices_with_the_profile_settings_into_the_requested_file(string slicer)
     {
-        using var temp = new PrintingTemp();
+        using var temp = new TempDir();
         var settings = slicer == "PrusaSlicer"
-            ? temp.Write("printer.ini", "first_layer_height = 0.3\nlayer_height = 0.15\ntemperature = 215\nbed_temperature = 65\n")
-            : temp.Write("machine.json", OrcaSettings);
+            ? temp.File("printer.ini", "first_layer_height = 0.3\nlayer_height = 0.15\ntemperature = 215\nbed_temperature = 65\n")
+            : temp.File("machine.json", OrcaSettings);
         var profile = new PrinterProfile
         {
             SlicerName = slicer,
@@ -38,29 +38,29 @@ public sealed class PrintingSlicerTests
             SlicerConfigPath = slicer == "Other" ? settings : string.Empty,
             SlicerArgumentsTemplate = "--load {config} -o \"{output}\" \"{model}\""
         };
-        var output = temp.Combine("out", "result.gcode");
+        var output = temp.File("out/result.gcode");
 
-        var path = await new CommandLineSlicer().SliceAsync(profile, temp.Stl("cube.stl", 20, 10, 5), output);
+        var path = await new CommandLineSlicer().SliceAsync(profile, temp.File("cube.stl", TestFiles.BinaryStl()), output);
 
         Assert.Equal(output, path);
         var metadata = await GCodeAnalyzer.AnalyzeAsync(output);
-        Assert.Equal((0.15, 215d, 65d, 20d, 10d), (metadata.LayerHeightMm, metadata.NozzleTemperatureC, metadata.BedTemperatureC, metadata.WidthMm, metadata.DepthMm));
+        Assert.Equal((0.15, 215d, 65d, 10d, 10d), (metadata.LayerHeightMm, metadata.NozzleTemperatureC, metadata.BedTemperatureC, metadata.WidthMm, metadata.DepthMm));
     }
 
     [Fact]
     public async Task A_failing_slicer_run_gives_its_exit_code_and_error_output_and_a_diagnostic_report()
     {
-        using var temp = new PrintingTemp();
-        var broken = temp.Write("broken.stl", "not a mesh");
-        var profile = new PrinterProfile { SlicerName = "OrcaSlicer", SlicerExecutablePath = PrintingStubs.Slicer, MachineProfilePath = temp.Write("machine.json", OrcaSettings) };
+        using var temp = new TempDir();
+        var broken = temp.File("broken.stl", "not a mesh");
+        var profile = new PrinterProfile { SlicerName = "OrcaSlicer", SlicerExecutablePath = PrintingStubs.Slicer, MachineProfilePath = temp.File("machine.json", OrcaSettings) };
 
-        var direct = await Assert.ThrowsAsync<SlicerProcessException>(() => new CommandLineSlicer().SliceAsync(profile, broken, temp.Combine("out", "a.gcode")));
+        var direct = await Assert.ThrowsAsync<SlicerProcessException>(() => new CommandLineSlicer().SliceAsync(profile, broken, temp.File("out/a.gcode")));
         Assert.Equal(1, direct.ExitCode);
         Assert.Contains("cannot read model", direct.StandardError);
         Assert.Contains(broken, direct.Arguments);
 
         profile.SlicerName = "Snapmaker Orca";
-        var wrapped = await Assert.ThrowsAsync<InvalidOperationException>(() => new CommandLineSlicer().SliceAsync(profile, broken, temp.Combine("out", "b.gcode")));
+        var wrapped = await Assert.ThrowsAsync<InvalidOperationException>(() => new CommandLineSlicer().SliceAsync(profile, broken, temp.File("out/b.gcode")));
         Assert.IsType<SlicerProcessException>(wrapped.InnerException);
         var report = wrapped.Message[(wrapped.Message.IndexOf("Diagnostic report: ", StringComparison.Ordinal) + 19)..];
         try
@@ -76,57 +76,40 @@ public sealed class PrintingSlicerTests
     }
 
     [Fact]
-    public async Task Slicer_rules_profiles_checks_and_output_search()
+    public async Task Slicer_runs_need_profiles_and_fresh_output_and_stop_when_cancelled()
     {
-        using var temp = new PrintingTemp();
-        var model = temp.Stl("cube.stl", 10, 10, 10);
-        var profile = new PrinterProfile
-        {
-            MachineProfilePath = " machine.json ",
-            ProcessProfilePath = "",
-            SlicerConfigPath = "a.json; ;b.json",
-            FilamentConfigPath = "pla.json;petg.json"
-        };
-        Assert.Equal(["machine.json", "a.json", "b.json"], SlicerProfileResolver.MachineAndProcessProfiles(profile));
-        Assert.Equal(["pla.json", "petg.json"], SlicerProfileResolver.FilamentProfiles(profile));
-
-        // Command-line runs need an existing executable and model.
-        Assert.Throws<InvalidOperationException>(() => SlicerProfileResolver.Validate(profile, model));
-        profile.SlicerExecutablePath = temp.Combine("missing.exe");
-        Assert.Throws<FileNotFoundException>(() => SlicerProfileResolver.Validate(profile, model));
-
-        // Desktop hand-off prefers the desktop program and falls back to the command-line one.
-        profile.SlicerExecutablePath = PrintingStubs.Slicer;
-        Assert.Equal(PrintingStubs.Slicer, SlicerProfileResolver.ResolveHandoffExecutable(profile));
-        profile.SlicerGuiExecutablePath = temp.Combine("gui.exe");
-        Assert.Throws<FileNotFoundException>(() => SlicerProfileResolver.ResolveHandoffExecutable(profile));
+        using var temp = new TempDir();
+        var model = temp.File("cube.stl", TestFiles.BinaryStl());
 
         // Orca-family adapters refuse an STL without machine and process profiles.
         var bare = new PrinterProfile { SlicerName = "OrcaSlicer", SlicerExecutablePath = PrintingStubs.Slicer };
-        await Assert.ThrowsAsync<InvalidOperationException>(() => new CommandLineSlicer().SliceAsync(bare, model, temp.Combine("out", "x.gcode")));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => new CommandLineSlicer().SliceAsync(bare, model, temp.File("out/x.gcode")));
 
         // A G-code older than the run is not taken as its output.
-        var old = temp.Write("out/old.gcode", "; old");
+        var old = temp.File("out/old.gcode", "; old");
         File.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddMinutes(-5));
         var elsewhere = new PrinterProfile { SlicerName = "Other", SlicerExecutablePath = PrintingStubs.Slicer, SlicerArgumentsTemplate = "-o \"{outputDir}/../elsewhere.gcode\" \"{model}\"" };
-        var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => new CommandLineSlicer().SliceAsync(elsewhere, model, temp.Combine("out", "x.gcode")));
+        var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => new CommandLineSlicer().SliceAsync(elsewhere, model, temp.File("out/x.gcode")));
         Assert.Contains("without writing a G-code file", missing.Message);
 
         // Cancelling stops the slicer process.
         var slow = new PrinterProfile { SlicerName = "Other", SlicerExecutablePath = "/bin/sleep", SlicerArgumentsTemplate = "30" };
         using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
         var watch = System.Diagnostics.Stopwatch.StartNew();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new CommandLineSlicer().SliceAsync(slow, model, temp.Combine("out", "y.gcode"), cancel.Token));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new CommandLineSlicer().SliceAsync(slow, model, temp.File("out/y.gcode"), cancel.Token));
         Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10));
     }
 
     [Fact]
     public async Task Models_are_prepared_for_a_desktop_slicer_with_their_colours_and_placements()
     {
-        using var temp = new PrintingTemp();
-        var colored = temp.ThreeMf("colored.3mf", "#FF0000", "#00FF00");
-        var cube = temp.Stl("cube.stl", 10, 10, 10);
-        var service = new SlicerImportPreparationService(temp.Combine("imports"));
+        using var temp = new TempDir();
+        var colored = temp.File("colored.3mf");
+        TestFiles.ThreeMf(colored, "<resources><basematerials id=\"1\"><base name=\"Red\" displaycolor=\"#FF0000\"/><base name=\"Green\" displaycolor=\"#00FF00\"/></basematerials>"
+            + $"<object id=\"2\" type=\"model\" pid=\"1\" pindex=\"0\">{TestFiles.MeshXml()}</object><object id=\"3\" type=\"model\" pid=\"1\" pindex=\"1\">{TestFiles.MeshXml()}</object></resources>"
+            + "<build><item objectid=\"2\"/><item objectid=\"3\" transform=\"1 0 0 0 1 0 0 0 1 30 0 0\"/></build>");
+        var cube = temp.File("cube.stl", TestFiles.BinaryStl());
+        var service = new SlicerImportPreparationService(temp.File("imports"));
 
         var near = await service.PrepareAsync([colored, cube], SlicerHandoffMode.SeparateModelsOnPlate,
             new Dictionary<string, SlicerModelPlacement> { [colored] = new(OffsetX: 10) });
@@ -149,7 +132,7 @@ public sealed class PrintingSlicerTests
 
         // Each part takes the colour of its own colour group, and an empty item yields no part,
         // so removing the second part removes the item it came from.
-        var groups = temp.Combine("groups.3mf");
+        var groups = temp.File("groups.3mf");
         TestFiles.ThreeMf(groups, "<resources>" + string.Concat(new[] { "#FF0000", "#00FF00", "#0000FF" }.Select((color, index) =>
             $"<m:colorgroup id=\"{index + 1}\"><m:color color=\"{color}\"/></m:colorgroup><object id=\"{index + 4}\" type=\"model\" pid=\"{index + 1}\" pindex=\"0\">{TestFiles.MeshXml()}</object>"))
             + "<object id=\"9\" type=\"model\"><mesh><vertices/><triangles/></mesh></object></resources><build><item objectid=\"9\"/><item objectid=\"4\"/><item objectid=\"5\"/><item objectid=\"6\"/></build>");

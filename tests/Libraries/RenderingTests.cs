@@ -20,7 +20,6 @@ public sealed class RenderingTests : IDisposable
     private static ModelGeometry Tetra(float dx = 0) =>
         new(TestFiles.TetraVertices.Select((v, i) => i % 3 == 0 ? v + dx : v).ToArray(), TestFiles.TetraIndices);
 
-    // Job 1: every model format loads through the default scene manager.
     [Theory]
     [InlineData("ascii.stl", 1)]
     [InlineData("binary.stl", 1)]
@@ -106,7 +105,6 @@ public sealed class RenderingTests : IDisposable
         return path;
     }
 
-    // Job 1: 3MF build items as coloured parts; core-namespace base materials give a colour.
     [Fact]
     public async Task LoadPartsAsync_GivesEachBuildItemItsColourAndPlace()
     {
@@ -139,7 +137,6 @@ public sealed class RenderingTests : IDisposable
         await Assert.ThrowsAsync<InvalidDataException>(() => SceneManager.CreateDefault().LoadAsync(path));
     }
 
-    // Job 2: mesh analysis.
     [Fact]
     public void MeshAnalyzer_MeasuresAClosedMesh()
     {
@@ -166,7 +163,6 @@ public sealed class RenderingTests : IDisposable
         Assert.Null(analysis.CentroidMillimeters);
     }
 
-    // Job 2: 3MF package metadata.
     [Fact]
     public void ThreeMfPackageAnalyzer_ReadsPackageDetails()
     {
@@ -190,7 +186,6 @@ public sealed class RenderingTests : IDisposable
         Assert.True(metadata.HasThumbnail);
     }
 
-    // Job 3: mesh thumbnail.
     [Fact]
     public void ThumbnailRasterizer_DrawsEachTriangleInItsPaletteColour()
     {
@@ -213,7 +208,6 @@ public sealed class RenderingTests : IDisposable
         Assert.Null(ThumbnailRasterizer.Render(Enumerable.Repeat(float.NaN, 9).ToArray(), [0, 1, 2]));
     }
 
-    // Job 4: scale models and arrange them on a plate.
     [Fact]
     public void ScaleAndArrange_PutsModelsSideBySideOnTheBed()
     {
@@ -247,7 +241,6 @@ public sealed class RenderingTests : IDisposable
         Assert.False(PlateArranger.FitOnBed([Vector3.Zero], [new ModelBounds(0, 0, 0, 300, 10, 10)], [0], 220, 220));
     }
 
-    // Job 4: simplify a dense mesh for the viewport.
     [Fact]
     public void MeshSimplifier_ReducesADenseMeshAndLeavesASmallOneAlone()
     {
@@ -272,7 +265,6 @@ public sealed class RenderingTests : IDisposable
         Assert.Equal(TestFiles.TetraIndices, small.Indices);
     }
 
-    // Job 4: paletted mesh splits shared vertices where paint changes.
     [Fact]
     public void PalettedMesh_SplitsSharedVerticesAlongThePaintBoundary()
     {
@@ -288,7 +280,6 @@ public sealed class RenderingTests : IDisposable
         Assert.Null(PalettedMesh.Build(quad with { TriangleColors = null }));
     }
 
-    // Job 5: write a positioned, coloured 3MF and load it back.
     [Fact]
     public async Task GroupWriter_WritesAPlateThatLoadsBackWithColoursAndPlaces()
     {

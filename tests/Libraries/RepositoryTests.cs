@@ -30,7 +30,6 @@ public sealed class RepositoryTests : IDisposable
     private static ModelPrintSetup Setup(string path, int day) =>
         new(path, "Name", "Brand", "PLA", "Matte", "Red", "Slicer", "None", new DateTime(2024, 1, day, 0, 0, 0, DateTimeKind.Utc));
 
-    // Job 9: every part of the library is stored and read back.
     [Theory]
     [InlineData("sqlite")]
     [InlineData("json")]
