@@ -79,7 +79,7 @@ public abstract class PrinterConnectorBase : IPrinterConnector
     /// <summary>
     /// A fractional or non-numeric property yields null instead of throwing.
     /// </summary>
-    protected static long? GetLong(JsonElement element, string name) => element.ValueKind is not JsonValueKind.Object || !element.TryGetProperty(name, out JsonElement property) || !property.TryGetInt64(out long value) ? null : value;
+    protected static long? GetLong(JsonElement element, string name) => element.ValueKind is not JsonValueKind.Object || !element.TryGetProperty(name, out JsonElement property) || property.ValueKind is not JsonValueKind.Number || !property.TryGetInt64(out long value) ? null : value;
     protected static double? GetDouble(JsonElement element, params string[] path)
     {
         // Walks nested objects by name; a missing step or a non-object along the way gives null.
