@@ -96,21 +96,30 @@ public sealed class JsonModelRepository : IModelRepository
 
     public async Task UpsertAsync(ModelItem model, CancellationToken cancellationToken = default)
     {
-        // The gate is a SemaphoreSlim and is not reentrant. So the read and the save take it one
-        // after the other, never nested. Calling GetAllAsync while already holding the gate would
-        // wait forever.
-        var models = (await GetAllAsync(cancellationToken)).ToList();
-        var index = models.FindIndex(x => x.FilePath.Equals(model.FilePath, StringComparison.OrdinalIgnoreCase));
-        if (index >= 0)
+        // The read and the save run under one hold of the gate, so a concurrent save cannot land
+        // between them and be overwritten by the copies read here. The gate is a SemaphoreSlim
+        // and is not reentrant, so the unguarded helpers are used instead of GetAllAsync and
+        // SaveAllAsync.
+        await _gate.WaitAsync(cancellationToken);
+        try
         {
-            models[index] = model;
-        }
-        else
-        {
-            models.Add(model);
-        }
+            var models = await ReadModelsAsync(cancellationToken);
+            var index = models.FindIndex(x => x.FilePath.Equals(model.FilePath, StringComparison.OrdinalIgnoreCase));
+            if (index >= 0)
+            {
+                models[index] = model;
+            }
+            else
+            {
+                models.Add(model);
+            }
 
-        await SaveAllAsync(models, cancellationToken);
+            await WriteModelsAsync(models, cancellationToken);
+        }
+        finally
+        {
+            _gate.Release();
+        }
     }
 
     public async Task SaveAllAsync(IEnumerable<ModelItem> models, CancellationToken cancellationToken = default)
@@ -543,7 +552,8 @@ public sealed class JsonModelRepository : IModelRepository
     }
 
     /// <summary>
-    /// This method and the two that change ignored paths do not take the gate.
+    /// This method does not take the gate; the two that change ignored paths take it around their
+    /// read and write, so it can be called while the gate is held.
     /// </summary>
     public async Task<IReadOnlySet<string>> GetIgnoredPathsAsync(CancellationToken cancellationToken = default)
     {
@@ -569,22 +579,38 @@ public sealed class JsonModelRepository : IModelRepository
 
     public async Task IgnorePathAsync(string path, CancellationToken cancellationToken = default)
     {
-        // A new set is built because the returned value is only an IReadOnlySet.
-        var ignored = (await GetIgnoredPathsAsync(cancellationToken)).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        ignored.Add(path);
-        await WriteIgnoredAsync(ignored, cancellationToken);
+        await _gate.WaitAsync(cancellationToken);
+        try
+        {
+            // A new set is built because the returned value is only an IReadOnlySet.
+            var ignored = (await GetIgnoredPathsAsync(cancellationToken)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            ignored.Add(path);
+            await WriteIgnoredAsync(ignored, cancellationToken);
+        }
+        finally
+        {
+            _gate.Release();
+        }
     }
 
     public async Task UnignorePathAsync(string path, CancellationToken cancellationToken = default)
     {
-        var ignored = (await GetIgnoredPathsAsync(cancellationToken)).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        // Nothing is written when the path was not in the set.
-        if (!ignored.Remove(path))
+        await _gate.WaitAsync(cancellationToken);
+        try
         {
-            return;
-        }
+            var ignored = (await GetIgnoredPathsAsync(cancellationToken)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            // Nothing is written when the path was not in the set.
+            if (!ignored.Remove(path))
+            {
+                return;
+            }
 
-        await WriteIgnoredAsync(ignored, cancellationToken);
+            await WriteIgnoredAsync(ignored, cancellationToken);
+        }
+        finally
+        {
+            _gate.Release();
+        }
     }
 
     public async Task<IReadOnlyList<Category>> GetAllCategoriesAsync(CancellationToken cancellationToken = default)

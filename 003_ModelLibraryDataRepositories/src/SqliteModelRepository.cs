@@ -954,19 +954,28 @@ public sealed class SqliteModelRepository : IModelRepository
     private async Task<SqliteConnection> OpenAsync(CancellationToken cancellationToken)
     {
         var connection = new SqliteConnection(_connectionString);
-        await connection.OpenAsync(cancellationToken);
-        await using (var pragmaCommand = connection.CreateCommand())
+        try
         {
-            // WAL mode is stored in the database file, but synchronous is per connection, so it
-            // has to be set on every open.
-            pragmaCommand.CommandText = "PRAGMA journal_mode = WAL; PRAGMA synchronous = NORMAL;";
-            await pragmaCommand.ExecuteNonQueryAsync(cancellationToken);
-        }
+            await connection.OpenAsync(cancellationToken);
+            await using (var pragmaCommand = connection.CreateCommand())
+            {
+                // WAL mode is stored in the database file, but synchronous is per connection, so it
+                // has to be set on every open.
+                pragmaCommand.CommandText = "PRAGMA journal_mode = WAL; PRAGMA synchronous = NORMAL;";
+                await pragmaCommand.ExecuteNonQueryAsync(cancellationToken);
+            }
 
-        // All statements are CREATE ... IF NOT EXISTS, so running them on each open is idempotent
-        // and creates the database on first use.
-        await EnsureSchemaAsync(connection, cancellationToken);
-        return connection;
+            // All statements are CREATE ... IF NOT EXISTS, so running them on each open is idempotent
+            // and creates the database on first use.
+            await EnsureSchemaAsync(connection, cancellationToken);
+            return connection;
+        }
+        catch
+        {
+            // A failed or cancelled open returns no connection, so it is disposed here.
+            await connection.DisposeAsync();
+            throw;
+        }
     }
 
     private static async Task EnsureSchemaAsync(SqliteConnection connection, CancellationToken cancellationToken)

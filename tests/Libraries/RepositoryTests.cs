@@ -116,7 +116,10 @@ public sealed class RepositoryTests : IDisposable
         await repository.IgnorePathAsync("/lib/b.stl");
         await repository.DeleteIndexEntriesAsync(["/lib/b.stl"]);
         await repository.UpsertAsync(Model("/lib/b.stl"));
+        await Task.WhenAll(Enumerable.Range(0, 8).Select(i => repository.UpsertAsync(Model($"/lib/c{i}.stl"))));
+        await Task.WhenAll(Enumerable.Range(0, 8).Select(i => repository.UpsertAsync(Model($"/lib/c{i}.stl", i))));
 
+        Assert.Equal(Enumerable.Range(0, 8), (await repository.GetAllAsync()).Where(m => m.Name[0] == 'c').OrderBy(m => m.Name).Select(m => (int)m.FileSizeBytes));
         var b = (await repository.GetAllAsync()).Single(m => m.Name == "b");
         Assert.Empty(b.Categories);
         Assert.Equal(0, b.SentToSlicerCount);
