@@ -356,7 +356,7 @@ public partial class EmbroideryViewerWindow : Window
             using FileStream fileStream = File.Create(dialog.FileName);
             encoder.Save(fileStream);
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             MessageBox.Show($"The image could not be saved: {ex.Message}", "Export PNG", MessageBoxButton.OK, MessageBoxImage.Warning);
         }

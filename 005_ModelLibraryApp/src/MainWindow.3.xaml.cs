@@ -153,10 +153,17 @@ public partial class MainWindow : ILibraryManagerHost
 
         if (dialog.ShowDialog() == true)
         {
-            // Overwriting is allowed because the save dialog has already asked about replacing an
-            // existing file.
-            File.Copy(selected.FilePath, dialog.FileName, overwrite: true);
-            _viewModel.StatusText = $"Saved copy to {dialog.FileName}";
+            try
+            {
+                // Overwriting is allowed because the save dialog has already asked about replacing
+                // an existing file.
+                File.Copy(selected.FilePath, dialog.FileName, overwrite: true);
+                _viewModel.StatusText = $"Saved copy to {dialog.FileName}";
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                System.Windows.MessageBox.Show($"The copy could not be saved: {ex.Message}", "Save Copy", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
     }
 

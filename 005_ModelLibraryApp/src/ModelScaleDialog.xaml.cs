@@ -130,7 +130,8 @@ public partial class ModelScaleDialog : Window
             ModelScaling.FactorToFit(_widthMm, _depthMm, _heightMm,
                                      plate.WidthMm, plate.DepthMm, plate.HeightMm) is { } factor)
         {
-            SetPercent(factor * 100d);
+            // Rounded down to the two decimals shown, so the applied scale never exceeds the fit.
+            SetPercent(Math.Floor(factor * 10000d) / 100d);
             return;
         }
         ErrorText.Text = "Could not work out a size that fits the build volume.";

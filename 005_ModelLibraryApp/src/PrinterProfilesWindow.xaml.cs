@@ -863,7 +863,7 @@ public partial class PrinterProfilesWindow : Window
     private async Task RunBusyAsync(string message, Func<CancellationToken, Task<string>> operation)
     {
         _operationCts?.Dispose();
-        _operationCts = new CancellationTokenSource();
+        var operationCts = _operationCts = new CancellationTokenSource();
         try
         {
             StatusText.Text = message;
@@ -872,7 +872,7 @@ public partial class PrinterProfilesWindow : Window
             OperationProgressBar.Visibility = Visibility.Visible;
             // The operation's return value becomes the final status. Any exception, including a
             // failed preflight, is shown as status instead of being thrown.
-            StatusText.Text = await operation(_operationCts.Token);
+            StatusText.Text = await operation(operationCts.Token);
         }
         catch (OperationCanceledException) { StatusText.Text = "Operation canceled."; }
         catch (Exception ex) { StatusText.Text = ex.Message; }
@@ -882,8 +882,8 @@ public partial class PrinterProfilesWindow : Window
             OperationProgressBar.IsIndeterminate = false;
             OperationProgressBar.Visibility = Visibility.Collapsed;
             // Clearing the source makes Cancel and the window's Closed handler do nothing once no
-            // operation is running.
-            _operationCts.Dispose(); _operationCts = null;
+            // operation is running; a later operation that started meanwhile keeps its own.
+            operationCts.Dispose(); if (_operationCts == operationCts) _operationCts = null;
         }
     }
 
@@ -1078,7 +1078,7 @@ public partial class PrinterProfilesWindow : Window
 
     private static string FormatMetadata(GCodeMetadata metadata, PrinterProfile profile)
     {
-        var time = metadata.EstimatedPrintTime?.ToString(@"hh\:mm\:ss") ?? "unknown";
+        var time = metadata.EstimatedPrintTime is { } estimated ? $"{(int)estimated.TotalHours:00}:{estimated:mm\\:ss}" : "unknown";
         var material = metadata.FilamentWeightGrams is double grams ? $"{grams:0.#} g"
             : metadata.FilamentLengthMm is double length ? $"{length / 1000:0.##} m" : "unknown";
         var size = metadata.WidthMm is not null && metadata.DepthMm is not null

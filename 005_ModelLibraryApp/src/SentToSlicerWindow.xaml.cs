@@ -349,6 +349,7 @@ public partial class SentToSlicerWindow : Window
         // The anchor is inset 16 units from the corner. For example, a 1920×1040 area gives an
         // anchor at (1904, 1024).
         _bottomRightAnchor = new Point(area.Right - ScreenEdgeMargin, area.Bottom - ScreenEdgeMargin);
+        _areaTopLeft = area.TopLeft;
 
         KeepAnchoredToCorner();
     }
@@ -356,15 +357,15 @@ public partial class SentToSlicerWindow : Window
     /// <summary>The bottom-right point the window should keep. Nothing moves the window
     /// except <see cref="KeepAnchoredToCorner"/>, so it always expands up and to the left.</summary>
     private Point? _bottomRightAnchor;
+    private Point _areaTopLeft;
 
     private void KeepAnchoredToCorner()
     {
         if (_bottomRightAnchor is not { } bottomRight) return;
-        // Clamped at 0 so a window larger than the space above or to the left of the anchor keeps
-        // its top-left corner visible. On a monitor with negative coordinates, this clamp can pull
-        // the window back toward 0.
-        Left = Math.Max(0, bottomRight.X - ActualWidth);
-        Top = Math.Max(0, bottomRight.Y - ActualHeight);
+        // Clamped at the area's top-left so a window larger than the space above or to the left of
+        // the anchor keeps its top-left corner visible, also on a monitor with negative coordinates.
+        Left = Math.Max(_areaTopLeft.X, bottomRight.X - ActualWidth);
+        Top = Math.Max(_areaTopLeft.Y, bottomRight.Y - ActualHeight);
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();

@@ -21,7 +21,8 @@ public sealed class VirtualizingWrapPanel : VirtualizingPanel, IScrollInfo
             typeof(VirtualizingWrapPanel),
             new FrameworkPropertyMetadata(
                 double.NaN,
-                FrameworkPropertyMetadataOptions.AffectsMeasure));
+                FrameworkPropertyMetadataOptions.AffectsMeasure,
+                ResetCellSize));
 
     public static readonly DependencyProperty ItemHeightProperty =
         DependencyProperty.Register(
@@ -30,7 +31,8 @@ public sealed class VirtualizingWrapPanel : VirtualizingPanel, IScrollInfo
             typeof(VirtualizingWrapPanel),
             new FrameworkPropertyMetadata(
                 double.NaN,
-                FrameworkPropertyMetadataOptions.AffectsMeasure));
+                FrameworkPropertyMetadataOptions.AffectsMeasure,
+                ResetCellSize));
 
     public double ItemWidth
     {
@@ -45,6 +47,8 @@ public sealed class VirtualizingWrapPanel : VirtualizingPanel, IScrollInfo
     }
 
     private const double ScrollLine = 24;
+
+    private static void ResetCellSize(DependencyObject panel, DependencyPropertyChangedEventArgs e) => ((VirtualizingWrapPanel)panel)._cellSize = default;
 
     private Size _cellSize;
     /// <summary>
@@ -332,8 +336,9 @@ public sealed class VirtualizingWrapPanel : VirtualizingPanel, IScrollInfo
             case System.Collections.Specialized.NotifyCollectionChangedAction.Remove:
             case System.Collections.Specialized.NotifyCollectionChangedAction.Replace:
             case System.Collections.Specialized.NotifyCollectionChangedAction.Move:
-                // Add is not listed here; it only needs the remeasure below.
-                RemoveInternalChildRange(args.Position.Index, args.ItemUICount);
+                // Add is not listed here; it only needs the remeasure below. A moved container
+                // still sits at its old position.
+                RemoveInternalChildRange(args.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Move ? args.OldPosition.Index : args.Position.Index, args.ItemUICount);
                 break;
             case System.Collections.Specialized.NotifyCollectionChangedAction.Reset:
                 RemoveInternalChildRange(0, InternalChildren.Count);

@@ -17,6 +17,7 @@ internal sealed class PdfPrintDocument : PrintDocument
     private readonly WinRuntime.Data.Pdf.PdfDocument _pdf;
     private readonly WinRuntime.Storage.Streams.IRandomAccessStream _sourceStream;
     private readonly Dictionary<int, BitmapSource> _images = new();
+    private int _newestPage = -1;
 
     private PdfPrintDocument(WinRuntime.Data.Pdf.PdfDocument pdf, WinRuntime.Storage.Streams.IRandomAccessStream sourceStream) : base(GetFirstPageSize(pdf))
     { _pdf = pdf; _sourceStream = sourceStream; }
@@ -57,9 +58,10 @@ internal sealed class PdfPrintDocument : PrintDocument
         {
             // Render on a background thread and keep only the two most recent page bitmaps.
             image = Task.Run(() => RenderPageAsync(pageNumber)).GetAwaiter().GetResult();
-            // Evicts the first key the dictionary enumerates, keeping at most two bitmaps cached.
-            if (_images.Count >= 2) _images.Remove(_images.Keys.First());
+            // Evicts the page other than the newest, keeping at most two bitmaps cached.
+            if (_images.Count >= 2) _images.Remove(_images.Keys.First(key => key != _newestPage));
             _images[pageNumber] = image;
+            _newestPage = pageNumber;
         }
 
         return CreatePage(image, sourceSize);

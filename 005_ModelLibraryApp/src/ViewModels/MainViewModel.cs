@@ -1687,7 +1687,9 @@ public sealed class MainViewModel : INotifyPropertyChanged
                     });
                     if (generation == Volatile.Read(ref _libraryGeneration))
                     {
-                        RequestSave();
+                        // On the UI thread, so the save's snapshot of the library is not taken
+                        // while the UI thread changes it.
+                        await OnUiThreadAsync(RequestSave);
                     }
                 }
                 catch (OperationCanceledException)
