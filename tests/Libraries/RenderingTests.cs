@@ -93,6 +93,35 @@ public sealed class RenderingTests : IDisposable
         Assert.All(geometry.Vertices, value => Assert.Equal(0f, value));
     }
 
+    [Fact]
+    public async Task LoadAsync_GltfNormalsUnderAScaledNodeStayUnitLength()
+    {
+        var data = Convert.ToBase64String([.. TestFiles.GltfBuffer, .. new[] { 0f, 1, 0, 0, 1, 0, 0, 1, 0 }.SelectMany(BitConverter.GetBytes)]);
+        var path = _dir.File("scaled.gltf", "{\"asset\":{\"version\":\"2.0\"},\"buffers\":[{\"byteLength\":72,\"uri\":\"data:application/octet-stream;base64," + data + "\"}]," +
+            "\"bufferViews\":[{\"buffer\":0,\"byteLength\":36},{\"buffer\":0,\"byteOffset\":36,\"byteLength\":36}]," +
+            "\"accessors\":[{\"bufferView\":0,\"componentType\":5126,\"count\":3,\"type\":\"VEC3\"},{\"bufferView\":1,\"componentType\":5126,\"count\":3,\"type\":\"VEC3\"}]," +
+            "\"meshes\":[{\"primitives\":[{\"attributes\":{\"POSITION\":0,\"NORMAL\":1}}]}],\"nodes\":[{\"mesh\":0,\"scale\":[1,3,1]}],\"scenes\":[{\"nodes\":[0]}]}");
+
+        var geometry = await SceneManager.CreateDefault().LoadAsync(path);
+
+        Assert.All(geometry.Normals!.Chunk(3), normal => Assert.Equal([0f, 0f, 1f], normal));
+    }
+
+    [Fact]
+    public async Task ThreeMfLoader_TriangleCornersIndexTheObjectsTextureGroup()
+    {
+        var path = _dir.File("textured.3mf");
+        TestFiles.ThreeMf(path,
+            "<resources><m:texture2d id=\"4\" path=\"/3D/Texture/t.png\" contenttype=\"image/png\"/><m:texture2dgroup id=\"5\" texid=\"4\">" +
+            "<m:tex2coord u=\"0\" v=\"0\"/><m:tex2coord u=\"1\" v=\"0\"/><m:tex2coord u=\"0\" v=\"1\"/></m:texture2dgroup>" +
+            $"<object id=\"1\" pid=\"5\" pindex=\"0\">{TestFiles.MeshXml().Replace("v3=\"2\"", "v3=\"2\" p1=\"0\" p2=\"1\" p3=\"2\"")}</object></resources>" +
+            "<build><item objectid=\"1\"/></build>", extra: ("3D/Texture/t.png", "png"));
+
+        var geometry = await new ThreeMfModelLoader().LoadAsync(path);
+
+        Assert.Equal([0, 1, 2], geometry.Textures!.Single().TriangleCoordinateIndices);
+    }
+
     private string ColouredThreeMf()
     {
         var path = _dir.File("colours.3mf");
@@ -173,7 +202,8 @@ public sealed class RenderingTests : IDisposable
             "<resources><basematerials id=\"1\"><base name=\"PLA Red\" displaycolor=\"#FF0000\"/></basematerials>" +
             $"<object id=\"2\" name=\"Arm\">{TestFiles.MeshXml()}</object><object id=\"3\" name=\"Base\">{TestFiles.MeshXml()}</object></resources>" +
             "<build><item objectid=\"2\"/><item objectid=\"3\" transform=\"1 0 0 0 1 0 0 0 1 5 0 0\"/></build>",
-            extra: [("Metadata/thumbnail.png", "png"), ("_rels/.rels", "<Relationships><Relationship Target=\"/3D/3dmodel.model\"/></Relationships>")]);
+            extra: [("Metadata/thumbnail.png", "png"), ("_rels/.rels", "<Relationships><Relationship Target=\"/3D/3dmodel.model\"/></Relationships>"),
+                ("Metadata/model_settings.config", "<config><object id=\"2\"><part id=\"1\" subtype=\"normal_part\"/></object></config>")]);
 
         var metadata = ThreeMfPackageAnalyzer.Analyze(path);
 
@@ -181,7 +211,7 @@ public sealed class RenderingTests : IDisposable
         Assert.Equal(["Arm", "Base"], metadata.ObjectNames.Order());
         Assert.Equal((2, 2, 1, 1, 1), (metadata.ObjectCount, metadata.BuildItemCount, metadata.TransformCount, metadata.ColorCount, metadata.RelationshipCount));
         Assert.Contains("PLA Red", metadata.MaterialNames);
-        Assert.Equal(["slicer_version: 2.1"], metadata.PrintMetadata);
+        Assert.Equal(["slicer_version: 2.1", "model_settings.config"], metadata.PrintMetadata);
         Assert.Equal(["Source: web"], metadata.CustomMetadataNames);
         Assert.True(metadata.HasThumbnail);
     }

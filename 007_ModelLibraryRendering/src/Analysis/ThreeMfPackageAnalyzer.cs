@@ -96,8 +96,9 @@ public static class ThreeMfPackageAnalyzer
                     {
                         case "model": AddLimited(units, reader.GetAttribute("unit")); break;
                         // Labels the object by name, then part number, then id, taking the first
-                        // of these that is present.
-                        case "object": objectCount++; AddLimited(objects, reader.GetAttribute("name") ?? reader.GetAttribute("partnumber") ?? reader.GetAttribute("id")); break;
+                        // of these that is present. A slicer's .config entry repeats its objects
+                        // as settings, so only model parts count them.
+                        case "object" when !entryPath.EndsWith(".config", StringComparison.OrdinalIgnoreCase): objectCount++; AddLimited(objects, reader.GetAttribute("name") ?? reader.GetAttribute("partnumber") ?? reader.GetAttribute("id")); break;
                         case "component":
                             componentCount++;
                             if (!string.IsNullOrWhiteSpace(reader.GetAttribute("transform"))) transformCount++;

@@ -298,7 +298,7 @@ internal static class GltfSceneReader
             baseOffset = viewOffset + accessorOffset;
 
             // A zero or missing byteStride means tightly packed elements of the default size.
-            stride = bufferView.TryGetProperty("byteStride", out var strideProp) ? strideProp.GetInt32() : defaultElementSize;
+            stride = bufferView.TryGetProperty("byteStride", out var strideProp) && strideProp.GetInt32() > 0 ? strideProp.GetInt32() : defaultElementSize;
             return true;
         }
     }
@@ -408,6 +408,9 @@ internal static class GltfSceneReader
             {
                 // While here, read normals and transform them by the node world matrix.
                 var normal = context.ReadVec3(normProp.GetInt32());
+                // Normals take the inverse transpose of the world matrix, so scale and skew keep
+                // them perpendicular, and are then made unit length again.
+                var normalMatrix = Matrix4x4.Invert(world, out var inverse) ? Matrix4x4.Transpose(inverse) : world;
                 var baseVertex = vertices.Count / 3;
                 for (var v = 0; v < vertexCount; v++)
                 {
@@ -415,7 +418,8 @@ internal static class GltfSceneReader
                     // A normal accessor shorter than the positions gives zero normals for the
                     // extra vertices instead of throwing.
                     var normalVec = v * 3 + 2 < normal.Length ? VertexAt(normal, v) : Vector3.Zero;
-                    AppendNormal(normals, Vector3.TransformNormal(normalVec, world));
+                    var transformed = Vector3.TransformNormal(normalVec, normalMatrix);
+                    AppendNormal(normals, transformed.LengthSquared() > 1e-12f ? Vector3.Normalize(transformed) : Vector3.Zero);
                 }
 
                 foreach (var index in primitiveIndices)

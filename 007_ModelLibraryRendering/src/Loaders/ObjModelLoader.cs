@@ -118,10 +118,8 @@ public sealed class ObjModelLoader : IModelLoader
             var p1 = corner0[c];
             var p2 = corner0[c + 1];
 
-            // Fall back to the face normal only when the file stores no normal for any of the triangle's corners.
-            var fallback = corner0Normal[0].HasValue || corner0Normal[c].HasValue || corner0Normal[c + 1].HasValue
-                ? Vector3.Zero
-                : ComputeFaceNormal(p0, p1, p2);
+            // Corners for which the file stores no normal fall back to the face normal.
+            var fallback = ComputeFaceNormal(p0, p1, p2);
 
             var n0 = corner0Normal[0] ?? fallback;
             var n1 = corner0Normal[c] ?? fallback;

@@ -167,17 +167,20 @@ public sealed class StlModelLoader : IModelLoader
 
     private static bool TryParseVector(string[] parts, int offset, float[] destination)
     {
+        // Parsed apart first, so a bad component leaves the destination as it was.
+        var parsed = new float[3];
         for (var index = 0; index < 3; index++)
         {
             if (!float.TryParse(
                     parts[offset + index],
                     NumberStyles.Float,
                     CultureInfo.InvariantCulture,
-                    out destination[index]))
+                    out parsed[index]))
             {
                 return false;
             }
         }
+        parsed.CopyTo(destination, 0);
         return true;
     }
 }

@@ -576,8 +576,10 @@ public sealed class ThreeMfModelLoader : IModelLoader
             var property = triangle < mesh.Properties.Count
                 ? mesh.Properties[triangle]
                 : new TriangleProperty(-1, -1, -1, -1);
+            // A triangle without its own pid uses the object's pid, with its own corner indices
+            // when it has them and the object's pindex otherwise.
             if (property.PropertyId < 0 && objectDefinition.PropertyId >= 0)
-                property = new TriangleProperty(objectDefinition.PropertyId, objectDefinition.PropertyIndex, objectDefinition.PropertyIndex, objectDefinition.PropertyIndex);
+                property = property.P1 >= 0 ? property with { PropertyId = objectDefinition.PropertyId } : new TriangleProperty(objectDefinition.PropertyId, objectDefinition.PropertyIndex, objectDefinition.PropertyIndex, objectDefinition.PropertyIndex);
             if (!part.TextureGroups.TryGetValue(property.PropertyId, out var textureGroup)
                 || !part.TextureResources.TryGetValue(textureGroup.TextureId, out var textureResource))
                 continue;

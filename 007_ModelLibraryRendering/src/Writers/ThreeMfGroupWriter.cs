@@ -116,7 +116,7 @@ public static class ThreeMfGroupWriter
 
         // ZipArchiveMode.Create opens the file with CreateNew, so an existing file at the
         // destination must be deleted first or the open would throw.
-        Directory.CreateDirectory(Path.GetDirectoryName(destinationPath)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destinationPath))!);
         if (File.Exists(destinationPath))
         {
             File.Delete(destinationPath);
