@@ -64,7 +64,7 @@ public static class LibraryFolderPaths
             return false;
         }
 
-        string relative = Path.GetRelativePath(root, full);
+        string relative = Path.GetRelativePath(root, full).TrimEnd(Separators);
         // Either the root itself (relative is ".") or a single segment with no separator, so
         // C:\Models is broad but C:\Models\Cars is not.
         return relative == "." || relative.IndexOfAny(Separators) < 0;
