@@ -16,15 +16,15 @@ public readonly record struct ModelColor(byte R, byte G, byte B, byte A = 255)
     {
         // Failure leaves the output at default, which is transparent black.
         color = default;
-        var span = text?.Trim().TrimStart('#');
+        var hex = text?.Trim().TrimStart('#');
         // Only 6 or 8 hex digits after trimming and dropping any leading '#'; "fff" or an empty
         // string fails.
-        if (span is not { Length: 6 or 8 } || !uint.TryParse(span, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var value))
+        if (hex is not { Length: 6 or 8 } || !uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var value))
         {
             return false;
         }
 
-        if (span.Length == 6)
+        if (hex.Length == 6)
         {
             // A 6-digit value has no alpha, so shift RGB up a byte and append full opacity;
             // "ff8000" becomes 0xFF8000FF.
