@@ -133,7 +133,7 @@ public sealed class SlicerImportPreparationService
             var scale = ScaleOf(placement);
             // This is the cleaned package from the first loop. Parts and geometry below are still
             // loaded from the source path, but the in-place rewrite copies this package.
-            var sourcePath2 = prepared[index];
+            var importedPath = prepared[index];
 
             IReadOnlyList<ThreeMfPart>? parts = null;
             if (Path.GetExtension(sourcePath).Equals(".3mf", StringComparison.OrdinalIgnoreCase))
@@ -181,20 +181,20 @@ public sealed class SlicerImportPreparationService
                     }
                     // The moves array is indexed like the loaded parts; each part's item index
                     // pairs its move and removal with its item.
-                    CreatePositionedThreeMf(sourcePath2, destination, placement, scale, moves, parts.Select(part => part.ItemIndex).ToArray(), cancellationToken);
+                    CreatePositionedThreeMf(importedPath, destination, placement, scale, moves, parts.Select(part => part.ItemIndex).ToArray(), cancellationToken);
                     preparedPaths.Add(sourcePath, destination);
                     continue;
                 }
             }
 
-            // Each part appends to geometries, colours, material paths, minimums, offsets and ids
+            // Each part appends to geometries, colours, file colours, minimums, offsets and ids
             // together. The writer relies on these lists staying the same length and order.
-            var materialPaths = new List<string?>();
+            var fileColors = new List<string?>();
             if (!Path.GetExtension(sourcePath).Equals(".3mf", StringComparison.OrdinalIgnoreCase))
             {
                 geometries.Add(ModelScaling.Scale(_sceneManager.LoadAsync(sourcePath, cancellationToken).GetAwaiter().GetResult(), scale));
                 colors.Add(NextFallbackColor());
-                materialPaths.Add(null);
+                fileColors.Add(null);
                 partMinimums.Add(placement.ShownMin);
                 offsets.Add(baseOffset);
                 objectIds.Add(0);
@@ -208,11 +208,11 @@ public sealed class SlicerImportPreparationService
                 {
                     // When no parts can be loaded, the whole cleaned package is loaded as one mesh
                     // and takes the file's primary colour.
-                    geometries.Add(ModelScaling.Scale(_sceneManager.LoadAsync(sourcePath2, cancellationToken).GetAwaiter().GetResult(), scale));
+                    geometries.Add(ModelScaling.Scale(_sceneManager.LoadAsync(importedPath, cancellationToken).GetAwaiter().GetResult(), scale));
                     colors.Add(intent.PrimaryColor ?? NextFallbackColor());
-                    // A null material path means no real material colour exists. The fallback
+                    // A null file colour means no real material colour exists. The fallback
                     // colour is then used only for display.
-                    materialPaths.Add(intent.PrimaryColor);
+                    fileColors.Add(intent.PrimaryColor);
                     partMinimums.Add(placement.ShownMin);
                     offsets.Add(baseOffset);
                     objectIds.Add(0);
@@ -226,7 +226,7 @@ public sealed class SlicerImportPreparationService
                         geometries.Add(ModelScaling.Scale(part.Geometry, scale));
                         var color = PartColor(part, intent);
                         colors.Add(color ?? NextFallbackColor());
-                        materialPaths.Add(color);
+                        fileColors.Add(color);
                         var configuredPart = placement.Parts is { } configuredParts && partIndex < configuredParts.Count ? configuredParts[partIndex] : null;
                         // A model-wide shown minimum is applied to a part only when the model has
                         // a single part. With several parts it would stack them all at one point.
@@ -236,7 +236,7 @@ public sealed class SlicerImportPreparationService
                     }
             }
 
-            fitsBed &= ThreeMfGroupWriter.Write(destination, geometries, colors, offsets, objectIds, materialPaths, bed?.Size, partMinimums);
+            fitsBed &= ThreeMfGroupWriter.Write(destination, geometries, colors, offsets, objectIds, fileColors, bed?.Size, partMinimums);
             preparedPaths.Add(sourcePath, destination);
         }
 
@@ -270,7 +270,7 @@ public sealed class SlicerImportPreparationService
     {
         var geometries = new List<ModelGeometry>();
         var colors = new List<string>();
-        var materialPaths = new List<string?>();
+        var fileColors = new List<string?>();
         var offsets = new List<Vector3>();
         var objectIds = new List<int>();
         var partMinimums = new List<Vector3?>();
@@ -301,7 +301,7 @@ public sealed class SlicerImportPreparationService
                 geometries.Add(scene);
                 var color = NextFallbackColor();
                 colors.Add(color);
-                materialPaths.Add(null);
+                fileColors.Add(null);
                 partMinimums.Add(uniqueObject ? placement.ShownMin : null);
                 // Fallback colours count as required here, unlike in Prepare, because the merged
                 // plate needs a slot for every displayed colour.
@@ -323,7 +323,7 @@ public sealed class SlicerImportPreparationService
                 geometries.Add(scene);
                 var color = intent.PrimaryColor ?? NextFallbackColor();
                 colors.Add(color);
-                materialPaths.Add(intent.PrimaryColor);
+                fileColors.Add(intent.PrimaryColor);
                 partMinimums.Add(uniqueObject ? placement.ShownMin : null);
                 requiredColors.Add(color);
                 offsets.Add(baseOffset);
@@ -338,10 +338,10 @@ public sealed class SlicerImportPreparationService
                 var part = parts[partIndex];
                 geometries.Add(ModelScaling.Scale(part.Geometry, scale));
                 var color = PartColor(part, intent);
-                var paletteMaterial = color ?? NextFallbackColor();
-                colors.Add(paletteMaterial);
-                materialPaths.Add(color);
-                requiredColors.Add(paletteMaterial);
+                var displayColor = color ?? NextFallbackColor();
+                colors.Add(displayColor);
+                fileColors.Add(color);
+                requiredColors.Add(displayColor);
                 // Per-triangle palettes add to the required colours, since those colours survive
                 // in the merged output.
                 if (part.Geometry.TriangleColors is { } local)
@@ -358,7 +358,7 @@ public sealed class SlicerImportPreparationService
 
         var directory = CreateImportDirectory();
         var path = Path.Combine(directory, "combined-plate.3mf");
-        var fitsBed = ThreeMfGroupWriter.Write(path, geometries, colors, offsets, objectIds, materialPaths, bed?.Size, partMinimums);
+        var fitsBed = ThreeMfGroupWriter.Write(path, geometries, colors, offsets, objectIds, fileColors, bed?.Size, partMinimums);
         // The import count here is the number of distinct 3MF sources merged. The colour count is
         // the union across all files.
         return new PreparedSlicerModels([path], projectPaths.Count, 0, directory, requiredColors.Count) { FitsBed = fitsBed };
