@@ -29,7 +29,6 @@ public sealed class AnycubicSlicerNextAdapter : ISlicerAdapter
             arguments.AddRange(["--load-filaments", string.Join(';', filamentProfiles)]);
         arguments.Add(modelPath);
         await SlicerProcessRunner.RunAsync(profile.SlicerExecutablePath, arguments, cancellationToken);
-        var gcode = SlicerProcessRunner.FindGeneratedGCode(outputDirectory, startedUtc, outputPath);
-        return gcode;
+        return SlicerProcessRunner.FindGeneratedGCode(outputDirectory, startedUtc, outputPath);
     }
 }

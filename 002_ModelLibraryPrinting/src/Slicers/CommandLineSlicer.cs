@@ -1,5 +1,4 @@
 using ModelLibrary.Printing.Profiles;
-using System.Diagnostics;
 using System.Text;
 
 namespace ModelLibrary.Printing.Slicers;
@@ -230,12 +229,11 @@ public sealed class CustomSlicerAdapter : ISlicerAdapter
     /// </summary>
     private static IReadOnlyList<string> ParseArguments(string arguments)
     {
-        var startInfo = new ProcessStartInfo { FileName = "unused", Arguments = arguments };
         var values = new List<string>();
         var current = new StringBuilder();
         var quoted = false;
 
-        foreach (var character in startInfo.Arguments)
+        foreach (var character in arguments)
         {
             if (character == '"')
             {

@@ -297,8 +297,7 @@ public sealed class SlicerImportPreparationService
 
             if (!Path.GetExtension(sourcePath).Equals(".3mf", StringComparison.OrdinalIgnoreCase))
             {
-                var scene = ModelScaling.Scale(_sceneManager.LoadAsync(sourcePath, cancellationToken).GetAwaiter().GetResult(), scale);
-                geometries.Add(scene);
+                geometries.Add(ModelScaling.Scale(_sceneManager.LoadAsync(sourcePath, cancellationToken).GetAwaiter().GetResult(), scale));
                 var color = NextFallbackColor();
                 colors.Add(color);
                 fileColors.Add(null);
@@ -319,8 +318,7 @@ public sealed class SlicerImportPreparationService
             var parts = _threeMfLoader.LoadPartsAsync(sourcePath, cancellationToken).GetAwaiter().GetResult();
             if (parts.Count == 0)
             {
-                var scene = ModelScaling.Scale(_sceneManager.LoadAsync(sourcePath, cancellationToken).GetAwaiter().GetResult(), scale);
-                geometries.Add(scene);
+                geometries.Add(ModelScaling.Scale(_sceneManager.LoadAsync(sourcePath, cancellationToken).GetAwaiter().GetResult(), scale));
                 var color = intent.PrimaryColor ?? NextFallbackColor();
                 colors.Add(color);
                 fileColors.Add(intent.PrimaryColor);
