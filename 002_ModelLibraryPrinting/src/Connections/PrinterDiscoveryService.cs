@@ -26,8 +26,8 @@ public sealed class PrinterDiscoveryService
         // Each live host gets two probes: Moonraker on port 7125 and OctoPrint on the default
         // port.
         var probes=neighbors.SelectMany(host=>new[] {
-            (new Uri($"http://{host}:7125/server/info"), PrinterConnectionType.Moonraker),
-            (new Uri($"http://{host}/api/version"), PrinterConnectionType.OctoPrint) }).ToArray();
+            (Uri: new Uri($"http://{host}:7125/server/info"), Type: PrinterConnectionType.Moonraker),
+            (Uri: new Uri($"http://{host}/api/version"), Type: PrinterConnectionType.OctoPrint) }).ToArray();
         ConcurrentDictionary<string,DiscoveredPrinter> found=new(StringComparer.OrdinalIgnoreCase);
         int completed=0;
         using SemaphoreSlim gate=new(32);
@@ -37,15 +37,15 @@ public sealed class PrinterDiscoveryService
             await gate.WaitAsync(cancellationToken);
             try
             {
-                using HttpResponseMessage response=await client.GetAsync(probe.Item1, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+                using HttpResponseMessage response=await client.GetAsync(probe.Uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
                 // 401 and 403 still count as found, because a server that asks for a key is
                 // present.
                 if (response.IsSuccessStatusCode || response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
                 {
-                    string address=$"http://{probe.Item1.Host}{(probe.Item1.IsDefaultPort?string.Empty:$":{probe.Item1.Port}")}";
-                    string name=probe.Item2 is PrinterConnectionType.Moonraker?$"Klipper at {probe.Item1.Host}":$"OctoPrint at {probe.Item1.Host}";
+                    string address=$"http://{probe.Uri.Host}{(probe.Uri.IsDefaultPort?string.Empty:$":{probe.Uri.Port}")}";
+                    string name=probe.Type is PrinterConnectionType.Moonraker?$"Klipper at {probe.Uri.Host}":$"OctoPrint at {probe.Uri.Host}";
                     // The key joins type and address, so one host can appear once per server type.
-                    found.TryAdd($"{probe.Item2}:{address}", new(name,address,probe.Item2));
+                    found.TryAdd($"{probe.Type}:{address}", new(name,address,probe.Type));
                 }
             }
             catch (HttpRequestException) { }
