@@ -634,7 +634,7 @@ public sealed class SlicerImportPreparationService
                     remappedResourceIds[materialGroupId] = groupId;
                     WriteColorGroup(groupId, materialGroup.Elements()
                         .Where(element => element.Name.LocalName == "base")
-                        .Select(element => ThreeMfColorIntentReader.NormalizeColor((string?)element.Attribute("displaycolor")) ?? "#808080"));
+                        .Select(element => ThreeMfColorIntentReader.NormalizeColor((string?)element.Attribute("displaycolor")) ?? ThreeMfColorIntentReader.UnreadableColor));
                 }
             }
             else

@@ -10,7 +10,7 @@ namespace ModelLibrary.Printing.Slicers;
 /// otherwise the project filament colors with their object and part extruder assignments.
 /// </summary>
 internal static class ThreeMfColorIntentReader {
-	private const string UnreadableColor = "#808080";
+	internal const string UnreadableColor = "#808080";
 	private const long MaxConfigBytes = 8 * 1024 * 1024;
 
 	public static ThreeMfColorIntent Read(string path) {
