@@ -282,8 +282,8 @@ public sealed class ModelFileScanner
 
             // Anything else reaching this point is treated as STL. Binary STL has an 80-byte
             // header and a uint32 triangle count, then 50 bytes per triangle.
-            var file2 = new FileInfo(file);
-            if (file2.Length < 84) return false;
+            var stlInfo = new FileInfo(file);
+            if (stlInfo.Length < 84) return false;
             using var fs = File.OpenRead(file);
             using var br = new BinaryReader(fs, System.Text.Encoding.ASCII, true);
             fs.Position = 80; var count = br.ReadUInt32(); fs.Position = 0;
@@ -292,8 +292,8 @@ public sealed class ModelFileScanner
             // Widened to ulong so a large count cannot overflow. For example, count 2 needs 84 +
             // 100 = 184 bytes. A file starting with "solid" is binary only on an exact size match,
             // because ASCII STL also begins that way.
-            if (count > 0 && 84UL + count * 50UL <= (ulong)file2.Length &&
-                (!keyword.Equals("solid", StringComparison.OrdinalIgnoreCase) || 84UL + count * 50UL == (ulong)file2.Length))
+            if (count > 0 && 84UL + count * 50UL <= (ulong)stlInfo.Length &&
+                (!keyword.Equals("solid", StringComparison.OrdinalIgnoreCase) || 84UL + count * 50UL == (ulong)stlInfo.Length))
                 return true;
             fs.Position = 0;
             // Falls back to ASCII STL and looks for 3 vertex lines and 1 facet line within about

@@ -75,8 +75,8 @@ public sealed class LibraryFolderService
 		CancellationToken cancellationToken = default)
 	{
 		string path = LibraryFolderPaths.Normalize(folderPath);
-		IReadOnlyList<LibraryFolder> others = await _repository.GetLibraryFoldersAsync(cancellationToken);
-		LibraryFolder? listed = others.FirstOrDefault(folder => folder.Path.Equals(path, StringComparison.OrdinalIgnoreCase));
+		IReadOnlyList<LibraryFolder> folders = await _repository.GetLibraryFoldersAsync(cancellationToken);
+		LibraryFolder? listed = folders.FirstOrDefault(folder => folder.Path.Equals(path, StringComparison.OrdinalIgnoreCase));
 		if (listed is null)
 		{
 			return [];
@@ -84,7 +84,7 @@ public sealed class LibraryFolderService
 
 		// Reference comparison removes exactly the matched entry, even if another entry differs
 		// only by case.
-		string[] remaining = others.Where(folder => !ReferenceEquals(folder, listed)).Select(folder => folder.Path).ToArray();
+		string[] remaining = folders.Where(folder => !ReferenceEquals(folder, listed)).Select(folder => folder.Path).ToArray();
 		IEnumerable<string> indexedPaths = (await _repository.GetAllAsync(cancellationToken)).Select(model => model.FilePath);
 
 		// Caller-loaded paths are included so in-memory items under the folder are reported
