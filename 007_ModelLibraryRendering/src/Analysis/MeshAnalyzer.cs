@@ -58,7 +58,7 @@ public static class MeshAnalyzer
         double centroidZ = 0;
         long degenerateTriangles = 0;
         long flippedTriangles = 0;
-        long facetedTriangles = 0;
+        long comparedTriangles = 0;
 
         // Triangles are read three indices at a time; a trailing one or two indices that cannot
         // form a triangle are ignored.
@@ -144,7 +144,7 @@ public static class MeshAnalyzer
                 var nz = normals[ia * 3 + 2];
                 if (nx * nx + ny * ny + nz * nz > 1e-12)
                 {
-                    facetedTriangles++;
+                    comparedTriangles++;
                     // A negative dot product means the winding-derived face normal opposes the
                     // stored normal.
                     if (crossX * nx + crossY * ny + crossZ * nz < 0)
@@ -192,7 +192,7 @@ public static class MeshAnalyzer
             orientationConflicts,
             degenerateTriangles,
             flippedTriangles,
-            facetedTriangles);
+            comparedTriangles);
     }
 
     private static bool IsValidIndex(int index, int vertexValueCount)

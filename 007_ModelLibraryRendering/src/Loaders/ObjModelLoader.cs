@@ -89,8 +89,8 @@ public sealed class ObjModelLoader : IModelLoader
         var corners = parts.Length - 1;
 
         // Faces may have more than three corners; triangulate as a fan around the first corner.
-        var corner0 = new Vector3[corners];
-        var corner0Normal = new Vector3?[corners];
+        var cornerPositions = new Vector3[corners];
+        var cornerNormals = new Vector3?[corners];
 
         for (var c = 0; c < corners; c++)
         {
@@ -106,24 +106,24 @@ public sealed class ObjModelLoader : IModelLoader
                 return;
             }
 
-            corner0[c] = positions[positionIndex];
+            cornerPositions[c] = positions[positionIndex];
 
             // Corners with no usable normal index keep null so the face-normal fallback can apply.
-            corner0Normal[c] = normalIndex >= 0 && normalIndex < normals.Count ? normals[normalIndex] : null;
+            cornerNormals[c] = normalIndex >= 0 && normalIndex < normals.Count ? normals[normalIndex] : null;
         }
 
         for (var c = 1; c + 1 < corners; c++)
         {
-            var p0 = corner0[0];
-            var p1 = corner0[c];
-            var p2 = corner0[c + 1];
+            var p0 = cornerPositions[0];
+            var p1 = cornerPositions[c];
+            var p2 = cornerPositions[c + 1];
 
             // Corners for which the file stores no normal fall back to the face normal.
             var fallback = ComputeFaceNormal(p0, p1, p2);
 
-            var n0 = corner0Normal[0] ?? fallback;
-            var n1 = corner0Normal[c] ?? fallback;
-            var n2 = corner0Normal[c + 1] ?? fallback;
+            var n0 = cornerNormals[0] ?? fallback;
+            var n1 = cornerNormals[c] ?? fallback;
+            var n2 = cornerNormals[c + 1] ?? fallback;
 
             var baseVertex = vertices.Count / 3;
             AppendCorner(vertices, outputNormals, p0, n0);

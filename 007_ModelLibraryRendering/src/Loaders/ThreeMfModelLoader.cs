@@ -494,12 +494,12 @@ public sealed class ThreeMfModelLoader : IModelLoader
                     currentObject.Mesh.Indices.Add(ReadInt(reader, "v3"));
                     // A missing p1 falls back to -1, and p2 and p3 fall back to p1, so a triangle
                     // with one property index uses it for all three corners.
-                    var pid = ReadInt(reader, "p1", -1);
+                    var p1 = ReadInt(reader, "p1", -1);
                     currentObject.Mesh.Properties.Add(new TriangleProperty(
                         ReadInt(reader, "pid", -1),
-                        pid,
-                        ReadInt(reader, "p2", pid),
-                        ReadInt(reader, "p3", pid)));
+                        p1,
+                        ReadInt(reader, "p2", p1),
+                        ReadInt(reader, "p3", p1)));
                     // Multicolour painting lives in the triangle element's paint_color
                     // or mmu_segmentation attribute.
                     string? paint = reader.GetAttribute("paint_color")

@@ -102,8 +102,8 @@ public static class PlateArranger
 
         // The models of one group are packed as one block: the block's footprint is the union of
         // its members' bounds, and every member takes the block's offset.
-        var runs = groups.Distinct().ToArray();
-        var runBounds = runs.Select(group =>
+        var blocks = groups.Distinct().ToArray();
+        var blockBounds = blocks.Select(group =>
         {
             var members = Enumerable.Range(0, bounds.Count).Where(index => groups[index] == group).Select(index => bounds[index]).ToArray();
             return new ModelBounds(
@@ -115,12 +115,12 @@ public static class PlateArranger
                 members.Max(member => member.MaxZ));
         }).ToArray();
 
-        var packed = PackOnBed(runBounds, bedWidth, bedDepth)
-            ?? ArrangeSideBySide(runBounds, bedWidth, bedDepth)
+        var packed = PackOnBed(blockBounds, bedWidth, bedDepth)
+            ?? ArrangeSideBySide(blockBounds, bedWidth, bedDepth)
                 .Select(offset => offset + new Vector3(bedWidth / 2f, bedDepth / 2f, 0f)).ToArray();
         for (var index = 0; index < offsets.Length; index++)
         {
-            offsets[index] = packed[Array.IndexOf(runs, groups[index])];
+            offsets[index] = packed[Array.IndexOf(blocks, groups[index])];
         }
 
         return SlideOnto(offsets, bounds, bedWidth, bedDepth, tolerance: 0.01f);

@@ -163,15 +163,15 @@ public static class ThumbnailRasterizer
                 : palette[Math.Min((int)colorIndices[t], palette.Length - 1)];
             // The cast to byte needs the clamp; palette colors from Linear are already at most 255
             // and shade is at most 1.
-            var shaded_b = (byte)Math.Min(b * shade, 255);
-            var shaded_g = (byte)Math.Min(g * shade, 255);
-            var shaded_r = (byte)Math.Min(r * shade, 255);
+            var shadedB = (byte)Math.Min(b * shade, 255);
+            var shadedG = (byte)Math.Min(g * shade, 255);
+            var shadedR = (byte)Math.Min(r * shade, 255);
 
             long opsUsed = FillTriangle(pixels, zbuffer, renderW, renderH,
                 screenX[ia], screenY[ia], depth[ia],
                 screenX[ib], screenY[ib], depth[ib],
                 screenX[ic], screenY[ic], depth[ic],
-                shaded_b, shaded_g, shaded_r);
+                shadedB, shadedG, shadedR);
 
             remainingOps -= opsUsed;
         }
@@ -264,22 +264,21 @@ public static class ThumbnailRasterizer
         for (int y = 0; y < Height; y++)
         for (int x = 0; x < Width; x++)
         {
-            int total = 0, totalB = 0, totalG = 0;
+            int totalB = 0, totalG = 0, totalR = 0;
             for (int sy = 0; sy < Supersample; sy++)
             {
                 int srcRow = (y * Supersample + sy) * sourceWidth;
                 for (int sx = 0; sx < Supersample; sx++)
                 {
                     int src = (srcRow + x * Supersample + sx) * 4;
-                    // Channels are summed in buffer order, so the first sum is blue, then green,
-                    // then red, despite the variable names.
-                    total += source[src]; totalB += source[src + 1]; totalG += source[src + 2];
+                    // Channels are summed in buffer order: blue, then green, then red.
+                    totalB += source[src]; totalG += source[src + 1]; totalR += source[src + 2];
                 }
             }
             int d = (y * Width + x) * 4;
-            output[d] = (byte)(total / (Supersample * Supersample));
-            output[d + 1] = (byte)(totalB / (Supersample * Supersample));
-            output[d + 2] = (byte)(totalG / (Supersample * Supersample));
+            output[d] = (byte)(totalB / (Supersample * Supersample));
+            output[d + 1] = (byte)(totalG / (Supersample * Supersample));
+            output[d + 2] = (byte)(totalR / (Supersample * Supersample));
             output[d + 3] = 255;
         }
         return output;

@@ -56,7 +56,7 @@ public static class ThreeMfGroupWriter
             ? geometryEntries.Select(entry => displayColors[entry.sourceIndex % displayColors.Count]).ToArray()
             : null;
         // The nudges line up with the rendered order, so they claim the slot they were computed for.
-        var rendered = placementDeltas is { Count: > 0 }
+        var validDeltas = placementDeltas is { Count: > 0 }
             ? geometryEntries.Select(entry => placementDeltas[entry.sourceIndex % placementDeltas.Count]).ToArray()
             : null;
         // A shorter group list also repeats by original position, so two ids cover three models as
@@ -72,24 +72,24 @@ public static class ThreeMfGroupWriter
             : ArrangeClusters(bounds, validGroups);
         // Nudges are added on top of the arrangement. A model that also has a shown position loses
         // both when PlaceAsShown overwrites its offset below.
-        if (rendered is not null)
+        if (validDeltas is not null)
         {
             for (var index = 0; index < offsets.Length; index++)
             {
-                offsets[index] += rendered[index];
+                offsets[index] += validDeltas[index];
             }
         }
 
         // Each shown object keeps its spot on the plate it was last seen on. Objects that were never shown are
         // moved beside the plate's visible ones rather than left at the origin.
-        var shownBoundaries = shownMins is { Count: > 0 }
+        var validShownMins = shownMins is { Count: > 0 }
             ? geometryEntries.Select(entry => entry.sourceIndex < shownMins.Count ? shownMins[entry.sourceIndex] : null).ToArray()
             : null;
         // This runs after the nudges and before the bed lift, so shown positions are measured in
         // the same origin-centred frame as the arrangement.
-        if (shownBoundaries is not null)
+        if (validShownMins is not null)
         {
-            PlaceAsShown(offsets, bounds, shownBoundaries);
+            PlaceAsShown(offsets, bounds, validShownMins);
         }
 
         var textures = BuildTextureOutputs(valid);
@@ -156,7 +156,7 @@ public static class ThreeMfGroupWriter
     /// </summary>
     private static void PlaceAsShown(Vector3[] offsets, IReadOnlyList<ModelBounds> bounds, IReadOnlyList<Vector3?> shownMins)
     {
-        var shiftedRight = float.NegativeInfinity;
+        var rightEdge = float.NegativeInfinity;
         var floor = float.PositiveInfinity;
         for (var index = 0; index < offsets.Length; index++)
         {
@@ -170,13 +170,13 @@ public static class ThreeMfGroupWriter
             offsets[index] = shownMin - new Vector3(bounds[index].MinX, bounds[index].MinY, bounds[index].MinZ);
             // Tracks the rightmost edge and the lowest front edge of all shown objects, so the
             // unshown block can sit beside them.
-            shiftedRight = Math.Max(shiftedRight, shownMin.X + bounds[index].SizeX);
+            rightEdge = Math.Max(rightEdge, shownMin.X + bounds[index].SizeX);
             floor = Math.Min(floor, shownMin.Y);
         }
 
         var unshown = Enumerable.Range(0, offsets.Length).Where(index => shownMins[index] is null).ToArray();
         // If nothing was shown there is no reference edge, so arranged offsets stay as they are.
-        if (unshown.Length == 0 || float.IsNegativeInfinity(shiftedRight))
+        if (unshown.Length == 0 || float.IsNegativeInfinity(rightEdge))
         {
             return;
         }
@@ -188,7 +188,7 @@ public static class ThreeMfGroupWriter
         // One shared nudge keeps the unshown objects' spacing intact. Example: the shown objects
         // reach x = 120 and the unshown block starts at x = 30, so it moves by 120 + 10 - 30 = 100
         // and starts 10 mm clear of them. Its lowest edge is also moved to the shown floor.
-        var nudge = new Vector3(shiftedRight + margin - leftEdge, floor - lowEdge, 0);
+        var nudge = new Vector3(rightEdge + margin - leftEdge, floor - lowEdge, 0);
         foreach (var index in unshown)
         {
             offsets[index] += nudge;
@@ -320,7 +320,7 @@ public static class ThreeMfGroupWriter
             return slot;
         }
 
-        var materials = new int[geometries.Count][];
+        var paletteRemaps = new int[geometries.Count][];
         var objectFilaments = new int[geometries.Count];
         for (var index = 0; index < geometries.Count; index++)
         {
@@ -328,7 +328,7 @@ public static class ThreeMfGroupWriter
             {
                 // This maps each entry of the object's own palette to a slot in the shared colour
                 // list. Objects without per-triangle colours keep a null remap.
-                materials[index] = geometries[index].TriangleColors!.Palette!.Select(ToHex).Select(AssignSlot).ToArray();
+                paletteRemaps[index] = geometries[index].TriangleColors!.Palette!.Select(ToHex).Select(AssignSlot).ToArray();
             }
 
             var fileColor = fileColors is not null && index < fileColors.Count ? fileColors[index] : null;
@@ -336,11 +336,11 @@ public static class ThreeMfGroupWriter
             // palette. Otherwise the object uses its first palette entry, so a palette whose first
             // colour sits in slot 2 gives filament 3.
             objectFilaments[index] = fileColor is null
-                ? materials[index] is { Length: > 0 } colored ? colored[0] + 1 : 0
+                ? paletteRemaps[index] is { Length: > 0 } colored ? colored[0] + 1 : 0
                 : AssignSlot(fileColor.ToUpperInvariant()) + 1;
         }
 
-        return new FilamentPlan(colors, materials, objectFilaments);
+        return new FilamentPlan(colors, paletteRemaps, objectFilaments);
     }
 
     // The paint code for a 1-based filament; null leaves the material's colour in charge.
@@ -497,7 +497,7 @@ public static class ThreeMfGroupWriter
         // number for PaintCode.
         var paintCodes = paletteRemap?.Select(index => PaintCode(index + 1)).ToArray();
         // A palette-backed face gets its colour's paint code, or none when that colour has no code.
-        var palette = paletteRemap is null ? null : geometry.TriangleColors!.PaletteIndexPerTriangle;
+        var paletteIndices = paletteRemap is null ? null : geometry.TriangleColors!.PaletteIndexPerTriangle;
         var paletteIdText = paletteId.ToString(CultureInfo.InvariantCulture);
 
         writer.WriteStartElement("object");
@@ -540,13 +540,13 @@ public static class ThreeMfGroupWriter
                 writer.WriteAttributeString("p2", texture.Texture.TriangleCoordinateIndices[coordinateBase + 1].ToString(CultureInfo.InvariantCulture));
                 writer.WriteAttributeString("p3", texture.Texture.TriangleCoordinateIndices[coordinateBase + 2].ToString(CultureInfo.InvariantCulture));
             }
-            else if (palette is not null)
+            else if (paletteIndices is not null)
             {
                 writer.WriteAttributeString("pid", paletteIdText);
                 // p1 is the shared palette slot for the face's own palette entry, not the entry's
                 // index in the object's palette.
-                writer.WriteAttributeString("p1", paletteRemap![palette[triangleIndex]].ToString(CultureInfo.InvariantCulture));
-                if (paintCodes![palette[triangleIndex]] is { } faceCode)
+                writer.WriteAttributeString("p1", paletteRemap![paletteIndices[triangleIndex]].ToString(CultureInfo.InvariantCulture));
+                if (paintCodes![paletteIndices[triangleIndex]] is { } faceCode)
                 {
                     writer.WriteAttributeString("paint_color", faceCode);
                 }
