@@ -253,7 +253,7 @@ public partial class MainWindow : Window, ILibraryManagerHost
             return _customBuildPlateSize;
         }
 
-        if (_lastBuildPlateSelectionIndex == 9)
+        if (_lastBuildPlateSelectionIndex == PrinterBedIndex)
         {
             return PrinterBedSize();
         }
@@ -660,7 +660,7 @@ public partial class MainWindow : Window, ILibraryManagerHost
             return;
         }
 
-        if (_lastBuildPlateSelectionIndex == 9)
+        if (_lastBuildPlateSelectionIndex == PrinterBedIndex)
         {
             // If no usable printer bed is available, the current plate is left as it is.
             if (PrinterBedSize() is { } bed)
@@ -735,7 +735,7 @@ public partial class MainWindow : Window, ILibraryManagerHost
         // box does not point at a hidden item.
         if (bed is null)
         {
-            if (BuildPlateSizeBox.SelectedIndex == 9)
+            if (BuildPlateSizeBox.SelectedIndex == PrinterBedIndex)
             {
                 BuildPlateSizeBox.SelectedIndex = 5;
             }
@@ -757,7 +757,7 @@ public partial class MainWindow : Window, ILibraryManagerHost
 
         // An entry that is already selected raises no SelectionChanged, so re-apply the
         // plate directly in that case.
-        if (BuildPlateSizeBox.SelectedIndex == 9)
+        if (BuildPlateSizeBox.SelectedIndex == PrinterBedIndex)
         {
             // Calling the handler directly re-applies the new bed size when the bed entry is
             // already selected.
@@ -765,7 +765,7 @@ public partial class MainWindow : Window, ILibraryManagerHost
         }
         else
         {
-            BuildPlateSizeBox.SelectedIndex = 9;
+            BuildPlateSizeBox.SelectedIndex = PrinterBedIndex;
         }
     }
 
