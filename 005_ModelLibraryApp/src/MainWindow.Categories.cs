@@ -24,7 +24,7 @@ namespace ModelLibrary.App;
 public partial class MainWindow : System.Windows.Window, ILibraryManagerHost
 {
     private static readonly Geometry ExpandViewportGeometry = Geometry.Parse("M2,6 L2,2 L6,2 M10,2 L14,2 L14,6 M14,10 L14,14 L10,14 M6,14 L2,14 L2,10");
-    private static readonly Geometry RestoreViewportIcon = Geometry.Parse("M2,6 L6,6 L6,2 M14,6 L10,6 L10,2 M14,10 L10,10 L10,14 M2,10 L6,10 L6,14");
+    private static readonly Geometry RestoreViewportGeometry = Geometry.Parse("M2,6 L6,6 L6,2 M14,6 L10,6 L10,2 M14,10 L10,10 L10,14 M2,10 L6,10 L6,14");
 
     /// <summary>
     /// Depth-first search that returns the first match, including matches deeper under an earlier

@@ -521,7 +521,7 @@ public partial class MainWindow : Window, ILibraryManagerHost
             PropertiesColumn.MinWidth = 0;
             PropertiesColumn.Width = new GridLength(0);
 
-            ExpandViewportIcon.Data = RestoreViewportIcon;
+            ExpandViewportIcon.Data = RestoreViewportGeometry;
             ExpandViewportButton.ToolTip = "Restore the library layout (Esc)";
             AutomationProperties.SetName(ExpandViewportButton, "Restore viewport");
         }
