@@ -181,7 +181,7 @@ public partial class MainWindow
                     // Offsets the user placed earlier are reapplied by key. An unknown key gives
                     // the default (0, 0).
                     var offset = _modelPlacementOffsets.GetValueOrDefault(key);
-                    return new ViewportModelInput(key, part, offset.Item1, offset.Item2, item.Model.FilePath);
+                    return new ViewportModelInput(key, part, offset.X, offset.Y, item.Model.FilePath);
                 });
             }).ToArray();
 
