@@ -573,7 +573,7 @@ public partial class MainWindow : Window, ILibraryManagerHost
         _viewModel.StatusText = "Models automatically arranged. Original files were not changed.";
     }
 
-        private void ResetSelectedPosition_Click(object sender, RoutedEventArgs e)
+    private void ResetSelectedPosition_Click(object sender, RoutedEventArgs e)
     {
         ModelPreview.ResetSelectedPositions();
         _viewModel.StatusText = "Selected model movement reset. Original files were not changed.";
