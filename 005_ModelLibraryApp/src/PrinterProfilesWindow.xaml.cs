@@ -635,7 +635,7 @@ public partial class PrinterProfilesWindow : Window
         profile.FilamentConfigPath = FilamentPathBox.Text.Trim(); profile.SlicerArgumentsTemplate = ArgumentsBox.Text.Trim();
         profile.SnapmakerStableModeEnabled = SnapmakerStableModeBox.IsChecked == true;
         profile.HandoffMode = SlicerHandoffMode.Automatic;
-        profile.ConnectionType = ConnectionTypeBox.SelectedItem is PrinterConnectionType c ? c : PrinterConnectionType.None;
+        profile.ConnectionType = ConnectionTypeBox.SelectedItem is PrinterConnectionType selected ? selected : PrinterConnectionType.None;
         profile.HostAddress = HostAddressBox.Text.Trim();
         profile.ApiKey = ApiKeyBox.Password;
         profile.BedWidthMm = width; profile.BedDepthMm = depth; profile.BuildHeightMm = height; profile.NozzleDiameterMm = nozzle;

@@ -245,7 +245,7 @@ public partial class SentToSlicerWindow : Window
         Brush filled = (Brush)FindResource("BrandBrush");
         Brush numberOnCircle = (Brush)FindResource("WizardBannerTextBrush");
         Brush unfilled = (Brush)FindResource("MutedBrush");
-        Brush labelOff = (Brush)FindResource("WizardTextBrush");
+        Brush labelDone = (Brush)FindResource("WizardTextBrush");
         Brush circlePanel = (Brush)FindResource("AppBackgroundBrush");
 
         Border[] circles = [StepCircle1, StepCircle2, StepCircle3, StepCircle4];
@@ -262,7 +262,7 @@ public partial class SentToSlicerWindow : Window
             circles[index].BorderBrush = done ? filled : unfilled;
             numbers[index].Text = step < _step ? "✓" : step.ToString();
             numbers[index].Foreground = done ? numberOnCircle : unfilled;
-            labels[index].Foreground = done ? labelOff : unfilled;
+            labels[index].Foreground = done ? labelDone : unfilled;
             labels[index].FontWeight = step == _step ? FontWeights.Bold : FontWeights.Normal;
         }
     }
