@@ -232,7 +232,7 @@ public partial class LibraryManagerWindow : Window
             return;
 
         LibraryNoticePreferenceStore.Save(
-            new LibraryNoticePreference((ShowNoticesCheckBox.IsChecked).GetValueOrDefault()));
+            new LibraryNoticePreference(ShowNoticesCheckBox.IsChecked.GetValueOrDefault()));
     }
 
     private void CancelScan_Click(object sender, RoutedEventArgs e) => _host.CancelLibraryScan();
