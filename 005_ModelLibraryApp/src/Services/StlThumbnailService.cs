@@ -135,7 +135,7 @@ public sealed class StlThumbnailService : IThumbnailService
 
 				cancellationToken.ThrowIfCancellationRequested();
 				var pixels = EmbroideryThumbnailRasterizer.Render(design);
-				return pixels is null ? null : SavePixelsAsPng(pixels, 320, 220, key, outputPath);
+				return pixels is null ? null : SavePixelsAsPng(pixels, EmbroideryThumbnailRasterizer.Width, EmbroideryThumbnailRasterizer.Height, key, outputPath);
 			}, cancellationToken);
 		}
 
@@ -180,7 +180,7 @@ public sealed class StlThumbnailService : IThumbnailService
 			}
 
 			cancellationToken.ThrowIfCancellationRequested();
-			return SavePixelsAsPng(pixels, 320, 220, key, outputPath);
+			return SavePixelsAsPng(pixels, ThumbnailRasterizer.Width, ThumbnailRasterizer.Height, key, outputPath);
 		}, cancellationToken);
 	}
 

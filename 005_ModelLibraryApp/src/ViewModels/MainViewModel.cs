@@ -18,7 +18,7 @@ namespace ModelLibrary.App.ViewModels;
 
 public sealed class MainViewModel : INotifyPropertyChanged
 {
-    public static readonly FileTypeFilterOption AllFileTypesOption = new("All files", [], FileTypeFilterKind.AllFiles);
+    public static readonly FileTypeFilterOption AllFileTypesOption = new(FileTypeChoices.AllFilesName, [], FileTypeFilterKind.AllFiles);
     private static readonly Category AllCategoriesSentinel = new(Guid.Empty, "All Categories");
     private static readonly Category NoCategorySentinel = new(Guid.Empty, "No Category");
 
