@@ -10,8 +10,6 @@ using ModelLibrary.Core.Interfaces;
 using ModelLibrary.Core.Models;
 using ModelLibrary.Data.Repositories;
 using ModelLibrary.Indexing.FileWatcher;
-using LibraryFolderPaths = ModelLibrary.Indexing.Library.LibraryFolderPaths;
-using LibraryChangeText = ModelLibrary.App.ViewModels.LibraryChangeText;
 using ModelLibrary.Indexing.Library;
 
 namespace ModelLibrary.App.ViewModels;
@@ -1875,7 +1873,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             SentToSlicerCount = model.SentToSlicerCount,
             LastSentToSlicerUtc = model.LastSentToSlicerUtc
         };
-        foreach (var c in model.Categories) normalized.Categories.Add(c);
+        foreach (var category in model.Categories) normalized.Categories.Add(category);
         return normalized;
     }
 
@@ -1884,7 +1882,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         var file = new FileInfo(model.FilePath);
         var modifiedUtc = file.LastWriteTimeUtc;
         // A different write time or size means the measurements and thumbnail are stale.
-        var isChanged = model.ModifiedUtc != modifiedUtc || !(model.FileSizeBytes == file.Length);
+        var isChanged = model.ModifiedUtc != modifiedUtc || model.FileSizeBytes != file.Length;
         var refreshed = new ModelItem
         {
             Id = model.Id,
