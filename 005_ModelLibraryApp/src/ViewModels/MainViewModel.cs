@@ -611,7 +611,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     public async Task<LibraryFolderAddResult> AddLibraryFolderAsync(
         string folderPath,
-        IProgress<Indexing.FileScanner.ScanProgress>? progress = null,
+        IProgress<ScanProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
         var result = await _libraryFolders.AddFolderAsync(folderPath, cancellationToken);
@@ -677,7 +677,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     public async Task<LibraryRescanResult> RescanLibraryFoldersAsync(
         IEnumerable<string>? folderPaths = null,
-        IProgress<Indexing.FileScanner.ScanProgress>? progress = null,
+        IProgress<ScanProgress>? progress = null,
         CancellationToken cancellationToken = default,
         bool rebuild = false)
     {
