@@ -10,15 +10,13 @@ using ModelLibrary.Core.Interfaces;
 using ModelLibrary.Core.Models;
 using ModelLibrary.Data.Repositories;
 using ModelLibrary.Indexing.FileWatcher;
-using LibraryFolderPaths = ModelLibrary.Indexing.Library.LibraryFolderPaths;
-using LibraryChangeText = ModelLibrary.App.ViewModels.LibraryChangeText;
 using ModelLibrary.Indexing.Library;
 
 namespace ModelLibrary.App.ViewModels;
 
 public sealed class MainViewModel : INotifyPropertyChanged
 {
-    public static readonly FileTypeFilterOption AllFileTypesOption = new("All files", [], FileTypeFilterKind.AllFiles);
+    public static readonly FileTypeFilterOption AllFileTypesOption = new(FileTypeChoices.AllFilesName, [], FileTypeFilterKind.AllFiles);
     private static readonly Category AllCategoriesSentinel = new(Guid.Empty, "All Categories");
     private static readonly Category NoCategorySentinel = new(Guid.Empty, "No Category");
 
@@ -613,7 +611,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     public async Task<LibraryFolderAddResult> AddLibraryFolderAsync(
         string folderPath,
-        IProgress<Indexing.FileScanner.ScanProgress>? progress = null,
+        IProgress<ScanProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
         var result = await _libraryFolders.AddFolderAsync(folderPath, cancellationToken);
@@ -679,7 +677,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     public async Task<LibraryRescanResult> RescanLibraryFoldersAsync(
         IEnumerable<string>? folderPaths = null,
-        IProgress<Indexing.FileScanner.ScanProgress>? progress = null,
+        IProgress<ScanProgress>? progress = null,
         CancellationToken cancellationToken = default,
         bool rebuild = false)
     {
@@ -1875,7 +1873,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             SentToSlicerCount = model.SentToSlicerCount,
             LastSentToSlicerUtc = model.LastSentToSlicerUtc
         };
-        foreach (var c in model.Categories) normalized.Categories.Add(c);
+        foreach (var category in model.Categories) normalized.Categories.Add(category);
         return normalized;
     }
 
@@ -1884,7 +1882,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         var file = new FileInfo(model.FilePath);
         var modifiedUtc = file.LastWriteTimeUtc;
         // A different write time or size means the measurements and thumbnail are stale.
-        var isChanged = model.ModifiedUtc != modifiedUtc || !(model.FileSizeBytes == file.Length);
+        var isChanged = model.ModifiedUtc != modifiedUtc || model.FileSizeBytes != file.Length;
         var refreshed = new ModelItem
         {
             Id = model.Id,
