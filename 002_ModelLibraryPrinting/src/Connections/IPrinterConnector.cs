@@ -17,7 +17,7 @@ public interface IPrinterConnector
     Task<IReadOnlyList<PrinterFile>> ListFilesAsync(string hostAddress, string apiKey, CancellationToken cancellationToken = default);
     Task DeleteFileAsync(string hostAddress, string apiKey, string path, CancellationToken cancellationToken = default);
     /// <summary>
-    /// History is part of the contract, but neither connector shown implements it.
+    /// History is part of the contract, but only Moonraker implements it; the others throw NotSupportedException.
     /// </summary>
     Task<IReadOnlyList<PrintHistoryEntry>> GetHistoryAsync(string hostAddress, string apiKey, CancellationToken cancellationToken = default);
 }

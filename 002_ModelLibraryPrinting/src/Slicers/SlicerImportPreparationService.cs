@@ -568,7 +568,7 @@ public sealed class SlicerImportPreparationService
             {
                 if (reader.NodeType != XmlNodeType.Element) continue;
                 // No IDs, and a dense mesh otherwise dominates the scan.
-                if (reader.LocalName is "vertex" or "triangle") continue; // No IDs, and a dense mesh otherwise dominates the scan.
+                if (reader.LocalName is "vertex" or "triangle") continue;
                 // The last object seen owns any following mesh, since meshes only occur inside
                 // objects.
                 if (reader.LocalName == "object") objectId = reader.GetAttribute("id");
@@ -620,8 +620,6 @@ public sealed class SlicerImportPreparationService
             // Keep the original base materials and add an equivalent color group after them.
             if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "basematerials")
             {
-                // Keep the original base materials and add an equivalent
-                // color group after them.
                 var materialGroup = (XElement)XNode.ReadFrom(reader);
                 // ReadFrom leaves the reader past the element, so this branch skips the Read at
                 // the end of the loop.
@@ -659,7 +657,7 @@ public sealed class SlicerImportPreparationService
                                     case "paint_color":
                                         paintColor = value;
                                         // Recreate this from project filaments below.
-                                        if (intent.FromProjectFilaments) continue; // Recreate this from project filaments below.
+                                        if (intent.FromProjectFilaments) continue;
                                         break;
                                     // A pid pointing at a base-material group is rewritten to its
                                     // colour-group twin.
