@@ -3,7 +3,7 @@ using ModelLibrary.Core.Models;
 
 namespace ModelLibrary.Indexing.Library;
 
-/// <summary>Outcome of <c>LibraryIndexService.TryAddFolderAsync</c>.</summary>
+/// <summary>Outcome of <c>LibraryFolderService.AddFolderAsync</c>.</summary>
 /// <param name="Folder">The newly created registry row, or <c>null</c> when <see cref="Error"/> is set.</param>
 /// <param name="ReplacedFolders">Pre-existing top-level folders that were absorbed into a new broader
 /// root and removed as top-level entries.</param>
@@ -19,7 +19,7 @@ public sealed record LibraryFolderAddResult(
     public static LibraryFolderAddResult Rejected(string error) => new(null, [], error);
 }
 
-/// <summary>Outcome of <c>LibraryIndexService.RescanAsync</c>, the full-library reconciliation
+/// <summary>Outcome of <c>LibraryFolderService.RescanAsync</c>, the full-library reconciliation
 /// backing the "Re-scan library" action.</summary>
 /// <param name="AddedOrChanged">Indexed assets that are new or changed since last scan.</param>
 /// <param name="RemovedPaths">Paths that left the library.</param>
