@@ -4,7 +4,7 @@ namespace ModelLibrary.Core.Interfaces;
 
 /// <summary>
 /// A small RGBA color value. Kept in Core so that loaders (which live in
-/// Infrastructure) can describe colors without depending on any UI type.
+/// Rendering) can describe colors without depending on any UI type.
 /// </summary>
 public readonly record struct ModelColor(byte R, byte G, byte B, byte A = 255)
 {
